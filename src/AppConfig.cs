@@ -6,7 +6,6 @@ using System.Security.Cryptography.X509Certificates;
 using System.Security;
 using System.Security.Cryptography;
 
-using Fleck;
 
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;

@@ -16,6 +16,8 @@ namespace GalviNia
         public static String Logs { get; private set; } = Path.Combine(AppData, "LorveVik", "plugin", "log");
         public static String WorkSpace { get; private set; } = Path.Combine(AppData, "LorveVik", "plugin", "workspace");
         public static String Lib { get; private set; } = Path.Combine(Root, "lib");
+        public static String AppConfig { get; private set; } = Path.Combine(Configs, "appconfig.json");
+        public static String UserConfig { get; private set; } = Path.Combine(Configs, "userconfig.json");
 
         //------------------------------------------------------------------
         public static String Temp

@@ -61,7 +61,7 @@ namespace GalviNia
             {typeof(CancelOperationException), CommandErrors.errorCancelOperation },
             {typeof(CryptoLibraryNativeException), CommandErrors.errorCryptoLibraryNative },
             {typeof(IllegalArgumentException), CommandErrors.errorIllegalArgument },
-            {typeof(CryptoProCryptographyException), CommandErrors.errorCryptoProCryptography },
+            {typeof(CspCryptographyException), CommandErrors.errorCryptoProCryptography },
             {typeof(IOManagerException), CommandErrors.errorIOManeger }
         };
     }

@@ -1,7 +1,7 @@
-using DataCryptWin;
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Windows.Forms;
 
@@ -114,6 +114,94 @@ namespace GalviNia
             providerName = provName;
             IsInitialized = true;
             Logout.Write(logType.Info, "<:-- Initialize complete");
+        }
+
+        /// <summary>
+        /// Инициализация провайдера, если он ещё не инициализирован с теми же параметрами
+        /// </summary>
+        public void ProviderInitialize(int provType, string provName, bool reloadResource, string resourceURL)
+        {
+            if (!IsInitialized || providerType != provType || providerName != provName || providerResourceUrl != resourceURL)
+            {
+                Initialize(provType, provName, reloadResource, resourceURL);
+            }
+        }
+
+        /// <summary>
+        /// Установка сертификата: в контейнер ключа (updateContainer) или в хранилище store
+        /// </summary>
+        public void InstallCertificate(string certificate, string containerName, string password, string store, bool updateContainer)
+        {
+            Logout.Write(logType.Info, "--:> InstallCertificate");
+            CheckInitialized();
+            string certPath = IOManager.GetTempFile(".cer");
+            try
+            {
+                File.WriteAllBytes(certPath, Convert.FromBase64String(certificate));
+            }
+            catch (FormatException ex)
+            {
+                throw new InvalidParameterException("Сертификат не в формате base64.", ex);
+            }
+
+            if (updateContainer)
+            {
+                CryptManager.ActivateKeys(containerName, password);
+                if (!CryptManager.CheckMatchCertificateAndKeys(certPath, containerName, password))
+                {
+                    throw new BadPsePathException("В контейнере не обнаружено ключа, соответствующего сертификату: " + containerName);
+                }
+            }
+            else
+            {
+                StoreName storeName;
+                if (!Enum.TryParse(store, true, out storeName))
+                {
+                    throw new InvalidParameterException("Неизвестное хранилище сертификатов: " + store);
+                }
+                CspCryptography.AddCertToStore(certPath, storeName);
+            }
+            Logout.Write(logType.Info, "<:-- InstallCertificate");
+        }
+
+        /// <summary>
+        /// Сертификаты хранилища пользователя, прошедшие фильтр
+        /// </summary>
+        internal List<Dictionary<string, object>> GetClientCerts(CryptographyProvider provider, CertsFilter filter, bool includeBody)
+        {
+            Logout.Write(logType.Info, "--:> GetClientCerts (provider: " + provider.Name + ", store: " + filter.StoreName + ")");
+            StoreName storeName;
+            if (!Enum.TryParse(filter.StoreName, true, out storeName))
+            {
+                throw new InvalidParameterException("Неизвестное хранилище сертификатов: " + filter.StoreName);
+            }
+
+            var certs = new List<Dictionary<string, object>>();
+            foreach (X509Certificate2 cert in CspCryptography.GetCertsFromStore(storeName))
+            {
+                if (!filter.CheckSuccess(cert))
+                {
+                    continue;
+                }
+                var certInfo = new Dictionary<string, object>
+                {
+                    ["thumbprint"] = cert.Thumbprint,
+                    ["serial"] = cert.SerialNumber,
+                    ["subject"] = cert.Subject,
+                    ["issuer"] = cert.Issuer,
+                    ["validfrom"] = cert.NotBefore,
+                    ["validto"] = cert.NotAfter,
+                    ["alg"] = cert.PublicKey.Oid.Value,
+                    ["haskey"] = cert.HasPrivateKey
+                };
+                if (includeBody)
+                {
+                    certInfo["body"] = Convert.ToBase64String(cert.RawData);
+                }
+                certs.Add(certInfo);
+            }
+            Logout.Write(logType.Info, "<:-- GetClientCerts: " + certs.Count);
+            return certs;
         }
 
         /// <summary>
@@ -743,7 +831,7 @@ namespace GalviNia
                 }
                 // The compressed source is deleted only outside debug mode, and it is kept for
                 // inspection when debugging.
-                if (!DataCryptWin.Resources.Helpers.Root.Debug)
+                if (!Root.Debug)
                 {
                     IOManager.DeleteFile(dataPath);
                 }

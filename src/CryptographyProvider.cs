@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Security.Cryptography;
 using System.Text;
-using EmalClientPlugin.DTO;
 
 namespace GalviNia
 {
@@ -11,12 +10,12 @@ namespace GalviNia
     {
         private const string libFileName = "mespro.dll";
 
-        public string ResourceUrl { get; private set; } = "";
+        public string ResourceUrl { get; set; } = "";
         public int Type { get; private set; } = -1;
         public string Name { get; private set; } = "";
         public ICryptographyManager IProvider { get; private set; } = null;
 
-        private bool useReloadResource = false;
+        public bool useReloadResource = false;
         private bool isInit = false;
 
         private CryptographyProvider(bool isResourcesReload, string resourceUrl)
@@ -34,6 +33,24 @@ namespace GalviNia
             get { Logout.Write(logType.Debug, "(Provider) Set CryptoPro"); this.IProvider = new CryptoProCryptographyManager(); return this; }
         }
 
+        /// <summary>
+        /// The shared CSP provider, for commands that name no provider.
+        /// </summary>
+        public static CryptographyProvider Csp { get; } = new CryptographyProvider(false, "").CryptoPro;
+
+        /// <summary>
+        /// A provider of the given type and name whose resource URL and reload flag are set by the
+        /// caller before Initialize.
+        /// </summary>
+        public static CryptographyProvider Set(int type, string name)
+        {
+            CryptographyProvider provider = new CryptographyProvider(false, "");
+            provider = (type == 999 || (type == -1 && name == "signalcom")) ? provider.Signalcom : provider.CryptoPro;
+            provider.Type = type;
+            provider.Name = name;
+            return provider;
+        }
+
         public static CryptographyProvider Create(int type, string name, bool pIsReload, string resourceUrl)
         {
             Logout.Write(logType.Info, "(Provider) -> Create...");
@@ -49,7 +66,7 @@ namespace GalviNia
             }
             else
             {
-                List<CERTENROLLLib.CCspInformation> cspList = CryptoProCryptography.GetCspList(null);
+                List<CERTENROLLLib.CCspInformation> cspList = CspCryptography.GetCspList(null);
                 int num = 0;
                 foreach (CERTENROLLLib.CCspInformation cspInfo in cspList)
                 {

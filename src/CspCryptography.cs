@@ -6,6 +6,7 @@ using System.Security.Cryptography.Pkcs;
 using System.Security.Cryptography.X509Certificates;
 using CERTENROLLLib;
 using X509Enrollment = CERTENROLLLib.CX509Enrollment;
+using X509KeyUsageFlags = CERTENROLLLib.X509KeyUsageFlags;
 
 
 namespace GalviNia
@@ -318,7 +319,7 @@ namespace GalviNia
                 throw new CryptographyException("Провайдер должен быть инициализирован.", null);
         }
 
-        public string NewPSEKeysGeneration(CertDistinguishedInfo info, string reqOutFilePath, bool isQualifiedCert, string subjectSignTool)
+        public string NewPSEKeysGeneration(CryptoLibraryDistinguishedInfo info, string reqOutFilePath, bool isQualifiedCert, string subjectSignTool)
         {
             Logout.Write(logType.Info, "--> NewPSEKeysGeneration");
 

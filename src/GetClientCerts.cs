@@ -36,7 +36,7 @@ namespace GalviNia
             ["include_body"] = "bool"
         };
 
-        public override Dictionary<string, object> Execute(CryptService cryptService, JToken param)
+        public override Dictionary<string, object> ExecuteWithOutput(CryptService cryptService, JToken param)
         {
             // Every parameter is optional: a missing or JSON-null provider or filter falls back to
             // the CSP provider and an empty CertsFilter.

@@ -29,7 +29,7 @@ namespace GalviNia
         /// Unlike GetClientCerts, the provider object is mandatory here. Its absence throws before
         /// any certificate data is read.
         /// </summary>
-        public override Dictionary<string, object> Execute(CryptService cryptService, JToken param)
+        public override Dictionary<string, object> ExecuteWithOutput(CryptService cryptService, JToken param)
         {
             JToken providerInfo = param["provider"];
 

@@ -39,5 +39,13 @@ namespace CERTENROLLLib
             [DispId(1610743811)]
             get;
         }
+
+        [DispId(1610743817)]
+        AlgorithmOperationFlags Operations
+        {
+            [MethodImpl(MethodImplOptions.InternalCall)]
+            [DispId(1610743817)]
+            get;
+        }
     }
 }
