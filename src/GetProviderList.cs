@@ -45,7 +45,7 @@ namespace GalviNia
 
             // An empty "oids" array still calls the lookup; what it returns for no identifiers
             // decides whether the reply is empty.
-            List<CCspInformation> cspList = CryptoProCryptography.GetCspList(oids);
+            List<CCspInformation> cspList = CspCryptography.GetCspList(oids);
             foreach (CCspInformation cspInfo in cspList)
             {
                 Dictionary<String, Object> jsonCspObj = new Dictionary<String, Object>();
@@ -58,7 +58,7 @@ namespace GalviNia
                     jsonCspAlgorithms.Add(cspAlg.LongName);
                 }
                 jsonCspObj.Add("alg", jsonCspAlgorithms);
-                jsonCspArray.Add(jsonCspObj);
+                jsonCspArray.Add(JObject.FromObject(jsonCspObj));
             }
 
             // Always set, even when no provider matches, so the reply carries an empty array.
