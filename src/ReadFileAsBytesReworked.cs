@@ -51,10 +51,9 @@ namespace GalviNia
                 long filelength = new FileInfo(filepath).Length;           // длина файла
 
                 long bytespos = Math.Max(0, seek);                                  // откуда считывать
-                long bytescount = length > 0 ? Math.Min(length, filelength) : filelength;       // сколько считывать
-                bytescount = bytescount - bytespos;
+                long bytescount = length > 0 ? Math.Min(length, filelength - bytespos) : filelength - bytespos;       // сколько считывать
 
-                if (bytespos >= bytescount || bytescount > filelength)
+                if (bytespos >= filelength || bytescount > filelength)
                 {
                     throw new CryptographyServiceException(string.Format("Unacceptable bounds: [pos = {0}, count = {1}, file length = {2}]", (int)bytespos, (int)bytescount, filelength));
                 }
