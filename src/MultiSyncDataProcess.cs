@@ -269,7 +269,7 @@ namespace GalviNia
 
             }
             else
-                if (!cryptService.IsInitialized)
+                if (!cryptService.IsInitialized && (removeSign || preUseCrypt || useSign || useCrypt))
                     ignoredErrors.Add("provider");
 
             //Set input data for open decrypt session
