@@ -4,6 +4,9 @@ using System.IO;
 using System.Text;
 using Newtonsoft.Json.Linq;
 
+// The programs under test share one X display and its windows: the tests run one after another.
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
 namespace GalviNia.Tests
 {
     /// <summary>
@@ -14,6 +17,7 @@ namespace GalviNia.Tests
     {
         private static int cmdCounter;
         private readonly Process process;
+        private readonly StringBuilder errors = new StringBuilder();
 
         public string Home { get; }
         public string PluginDir => Path.Combine(Home, ".config", "LorveVik", "plugin");
@@ -26,11 +30,15 @@ namespace GalviNia.Tests
             {
                 UseShellExecute = false,
                 RedirectStandardInput = true,
-                RedirectStandardOutput = true
+                RedirectStandardOutput = true,
+                RedirectStandardError = true
             };
             info.EnvironmentVariables["HOME"] = Home;
             info.EnvironmentVariables["XDG_CONFIG_HOME"] = Path.Combine(Home, ".config");
             process = Process.Start(info);
+            // The program's own error output is kept for a failing test to show.
+            process.ErrorDataReceived += (sender, e) => { lock (errors) errors.AppendLine(e.Data); };
+            process.BeginErrorReadLine();
         }
 
         public static string TempDir()
@@ -66,7 +74,11 @@ namespace GalviNia.Tests
                 int n = process.StandardOutput.BaseStream.Read(buffer, read, count - read);
                 if (n <= 0)
                 {
-                    throw new EndOfStreamException("The program closed its output.");
+                    if (process.WaitForExit(5000))
+                    {
+                        process.WaitForExit();
+                    }
+                    throw new EndOfStreamException("The program closed its output: " + errors);
                 }
                 read += n;
             }
