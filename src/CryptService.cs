@@ -686,7 +686,7 @@ namespace GalviNia
                     NetworkManager.DownloadData(sourceURI, tempfilepath);
                     // For downloads, an empty targetFileName falls back to the name NetworkManager
                     // recorded for the last download.
-                    datafilename = (string.IsNullOrEmpty(targetFileName) ? NetworkManager.lastFileName : targetFileName);
+                    datafilename = targetFileName = (string.IsNullOrEmpty(targetFileName) ? NetworkManager.lastFileName : targetFileName);
                 }
                 if (sourceURI.Scheme == "file")
                 {
