@@ -43,7 +43,10 @@ namespace GalviNia.Tests
 
         public void Dispose()
         {
-            process.Kill();
+            if (!process.HasExited)
+            {
+                process.Kill();
+            }
         }
     }
 
