@@ -330,7 +330,7 @@ namespace GalviNia
                 Logout.Write(logType.Debug, $"Out file path: {reqOutFilePath}");
                 Logout.Write(logType.Debug, $"Is qualified cert: {isQualifiedCert.ToString()}");
 
-                IX509CertificateRequestPkcs10 certRequest = (IX509CertificateRequestPkcs10)Activator.CreateInstance(Type.GetTypeFromProgID("X509Enrollment.CX509CertificateRequestPkcs10"));                
+                IX509CertificateRequestPkcs10 certRequest = new CX509CertificateRequestPkcs10();                
 
                 certRequest.InitializeFromPrivateKey(X509CertificateEnrollmentContext.ContextUser, PrivateKey, "");
 
