@@ -70,7 +70,6 @@ namespace GalviNia
                 catch (Exception e)
                 {
                     Logout.Write(logType.Fatal, e.ToString());
-                    CloseApp();
                 }
             });
         }
