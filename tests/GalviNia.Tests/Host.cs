@@ -22,7 +22,7 @@ namespace GalviNia.Tests
         public string Home { get; }
         public string PluginDir => Path.Combine(Home, ".config", "LorveVik", "plugin");
 
-        public Host(string home = null)
+        public Host(string home = null, System.Collections.Generic.IDictionary<string, string> environment = null)
         {
             Home = home ?? TempDir();
             var exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "GalviNia.exe");
@@ -35,6 +35,10 @@ namespace GalviNia.Tests
             };
             info.EnvironmentVariables["HOME"] = Home;
             info.EnvironmentVariables["XDG_CONFIG_HOME"] = Path.Combine(Home, ".config");
+            foreach (var variable in environment ?? new System.Collections.Generic.Dictionary<string, string>())
+            {
+                info.EnvironmentVariables[variable.Key] = variable.Value;
+            }
             process = Process.Start(info);
             // The program's own error output is kept for a failing test to show.
             process.ErrorDataReceived += (sender, e) => { lock (errors) errors.AppendLine(e.Data); };
@@ -47,6 +51,8 @@ namespace GalviNia.Tests
             Directory.CreateDirectory(dir);
             return dir;
         }
+
+        public bool HasExited => process.HasExited;
 
         public JObject Send(string cmdname, object input, string clientId = "test-client")
         {
