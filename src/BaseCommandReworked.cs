@@ -54,7 +54,8 @@ namespace GalviNia
             }
 
             JTokenType expected;
-            switch (pattern.Type == JTokenType.String ? (string)pattern : pattern.Type.ToString())
+            string typeName = pattern.Type == JTokenType.String ? (string)pattern : pattern.Type.ToString();
+            switch (typeName)
             {
                 case "Object": expected = JTokenType.Object; break;
                 case "Array": case "array": expected = JTokenType.Array; break;
@@ -65,7 +66,7 @@ namespace GalviNia
 
             if (value.Type != expected)
             {
-                throw new InvalidParameterException("Для функции " + GetType().Name + ", параметр [" + value.Path + "] должен иметь тип " + pattern + ".");
+                throw new InvalidParameterException("Для функции " + GetType().Name + ", параметр [" + value.Path + "] должен иметь тип " + typeName + ".");
             }
 
             if (pattern is JObject patternObject)

@@ -154,12 +154,7 @@ namespace GalviNia
             }
             else
             {
-                StoreName storeName;
-                if (!Enum.TryParse(store, true, out storeName))
-                {
-                    throw new InvalidParameterException("Неизвестное хранилище сертификатов: " + store);
-                }
-                CspCryptography.AddCertToStore(certPath, storeName);
+                CspCryptography.AddCertToStore(certPath, ParseStoreName(store));
             }
             Logout.Write(logType.Info, "<:-- InstallCertificate");
         }
@@ -170,14 +165,8 @@ namespace GalviNia
         internal List<Dictionary<string, object>> GetClientCerts(CryptographyProvider provider, CertsFilter filter, bool includeBody)
         {
             Logout.Write(logType.Info, "--:> GetClientCerts (provider: " + provider.Name + ", store: " + filter.StoreName + ")");
-            StoreName storeName;
-            if (!Enum.TryParse(filter.StoreName, true, out storeName))
-            {
-                throw new InvalidParameterException("Неизвестное хранилище сертификатов: " + filter.StoreName);
-            }
-
             var certs = new List<Dictionary<string, object>>();
-            foreach (X509Certificate2 cert in CspCryptography.GetCertsFromStore(storeName))
+            foreach (X509Certificate2 cert in CspCryptography.GetCertsFromStore(ParseStoreName(filter.StoreName)))
             {
                 if (!filter.CheckSuccess(cert))
                 {
@@ -202,6 +191,16 @@ namespace GalviNia
             }
             Logout.Write(logType.Info, "<:-- GetClientCerts: " + certs.Count);
             return certs;
+        }
+
+        private static StoreName ParseStoreName(string store)
+        {
+            StoreName storeName;
+            if (!Enum.TryParse(store, true, out storeName))
+            {
+                throw new InvalidParameterException("Неизвестное хранилище сертификатов: " + store);
+            }
+            return storeName;
         }
 
         /// <summary>
