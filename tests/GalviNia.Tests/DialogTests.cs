@@ -33,8 +33,9 @@ namespace GalviNia.Tests
             File.WriteAllText(Path.Combine(dir, "b.txt"), "bb");
             using (var host = new Host())
             {
-                var one = WithDialog(host, "SelectFile", new { title = "Выбор файла", startpath = dir, filenames = "", filter = "Текст|*.txt", multiselect = false }, "Выбор файла",
-                    () => Display.Type("b.txt"), () => Display.Keys("Return"));
+                // The filter's name shows in the dialog's file type box.
+                var one = WithDialog(host, "SelectFile", new { title = "Выбор файла", startpath = dir, filenames = "", filter = "Текстовые|*.txt", multiselect = false }, "Выбор файла",
+                    () => Assert.Contains("\"Текстовые\"", Display.Windows()), () => Display.Type("b.txt"), () => Display.Keys("Return"));
                 Assert.Equal(Path.Combine(dir, "b.txt"), (string)one["list"]["b.txt"]);
                 Assert.Equal(2, (int)one["sizes"]["b.txt"]);
                 Assert.Equal(1, (int)one["count"]);
