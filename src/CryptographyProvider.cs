@@ -45,10 +45,15 @@ namespace GalviNia
         public static CryptographyProvider Set(int type, string name)
         {
             CryptographyProvider provider = new CryptographyProvider(false, "");
-            provider = (type == 999 || (type == -1 && name == "signalcom")) ? provider.Signalcom : provider.CryptoPro;
+            provider = IsSignalcom(type, name) ? provider.Signalcom : provider.CryptoPro;
             provider.Type = type;
             provider.Name = name;
             return provider;
+        }
+
+        private static bool IsSignalcom(int type, string name)
+        {
+            return type == 999 || (type == -1 && name == "signalcom");
         }
 
         public static CryptographyProvider Create(int type, string name, bool pIsReload, string resourceUrl)
@@ -57,7 +62,7 @@ namespace GalviNia
             Logout.Write(logType.Debug, $"(Provider) type: {type}, name: {name}");
             CryptographyProvider cryptographyProvider = new CryptographyProvider(pIsReload, resourceUrl);
 
-            if (type == 999 || (type == -1 && name == "signalcom"))
+            if (IsSignalcom(type, name))
             {
                 if (string.IsNullOrEmpty(resourceUrl))
                     throw new CryptographyServiceException("Неприемлемый URL ресурсов.", null);
