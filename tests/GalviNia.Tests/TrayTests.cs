@@ -87,7 +87,6 @@ namespace GalviNia.Tests
 
                 tray.RightClickIcon();
                 Display.Keys("Down", "Right", "Down");
-                Display.Run("import", "-window root /tmp/dbg-links.png");
                 Display.Keys("Return");
                 Assert.Equal("notepad.exe " + Path.Combine(home, ".config", "LorveVik", "plugin", "config", "userconfig.json"), WaitOpened(2));
 
