@@ -62,7 +62,14 @@ namespace GalviNia
                 {
                     e = new Exception("Неизвестная ошибка в работе плагина.", e);
                 }
-                finalresult = Response(new JObject(), cmdid, code, e.Message, Root.ParseExceptionTree(e));
+                // The native library's own code travels in cryptlibcode, from the first exception
+                // of the chain that carries one.
+                var native = e;
+                while (native != null && !(native is CryptoLibraryNativeException))
+                {
+                    native = native.InnerException;
+                }
+                finalresult = Response(new JObject(), cmdid, code, e.Message, Root.ParseExceptionTree(e), (native as CryptoLibraryNativeException)?.errorCode ?? 0);
             }
 
             Logout.Write(logType.Info, "<========== ExecuteAndReturnResult ==========");
