@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 
 namespace GalviNia
@@ -50,6 +51,9 @@ namespace GalviNia
             if (Valid && cert.NotAfter < DateTime.Now)
                 return false;
 
+            if (!String.IsNullOrEmpty(ContainerName) && !IsKeyOfContainer(cert))
+                return false;
+
             // Algorithms are an OR: one matching public-key OID is enough. This check runs last,
             // so returning true here is safe only after all earlier checks have passed.
             if (publicKeyAlgs.Count != 0)
@@ -62,6 +66,25 @@ namespace GalviNia
                 return false;
             }
             return true;
+        }
+
+        /// <summary>
+        /// The container named ContainerName holds the key of the certificate's public key; a
+        /// container that does not exist, or a key that is not RSA, is no match.
+        /// </summary>
+        private bool IsKeyOfContainer(X509Certificate2 cert)
+        {
+            try
+            {
+                using (var key = new RSACryptoServiceProvider(new CspParameters { KeyContainerName = ContainerName, Flags = CspProviderFlags.UseExistingKey }))
+                {
+                    return key.ToXmlString(false) == cert.PublicKey.Key.ToXmlString(false);
+                }
+            }
+            catch (Exception e) when (e is CryptographicException || e is NotSupportedException)
+            {
+                return false;
+            }
         }
     }
 }

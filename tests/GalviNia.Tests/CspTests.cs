@@ -127,6 +127,12 @@ namespace GalviNia.Tests
             var badDn = host.Send("GetClientCerts", new { provider, certsfilter = new { dn = new object[] { "CN=x", 5 } } });
             Assert.Equal(30, (int)badDn["resultcode"]);
             Assert.Contains("certsfilter.dn[1]", (string)badDn["errmsg"]);
+
+            var other = NewContainerWithCertificate("other", "5678");
+            Install(other, "other", "5678", true);
+            Assert.Equal(2, Certs(new { cont_name = "" }).Count);
+            Assert.Equal(cert.Thumbprint, (string)Certs(new { cont_name = "container" }).Single()["thumbprint"]);
+            Assert.Empty(Certs(new { cont_name = "absent" }));
         }
 
         [Fact]
