@@ -13,7 +13,8 @@
    - Passwords come as arguments where given, else through the registered callbacks.
    - Error codes the callers test: 107 the key needs another password, 169 wrong password,
      179 cancelled (a callback gave no password), 180 the PSE exists. Others: 2 file, 3 format,
-     10 no key for the certificate, 11 bad argument. */
+     10 no key for the certificate, 11 bad argument, 12 a signer's or recipient's certificate
+     does not chain up to a loaded CA certificate or is revoked by a loaded CRL. */
 #include <dirent.h>
 #include <iconv.h>
 #include <stdio.h>
@@ -30,6 +31,7 @@
 #define E_FORMAT 3
 #define E_NO_KEY 10
 #define E_ARG 11
+#define E_UNTRUSTED 12
 #define E_KEY_PASSWORD 107
 #define E_PASSWORD 169
 #define E_CANCEL 179
@@ -520,6 +522,15 @@ static int add_to_context(void *p, const char *cert_path)
 {
     X509 *cert = load_cert(cert_path);
     if (!cert) return fail(E_FORMAT);
+    X509_STORE *store = trust_store();
+    X509_STORE_CTX *check = X509_STORE_CTX_new();
+    int trusted = X509_STORE_CTX_init(check, store, cert, NULL) && X509_verify_cert(check) == 1;
+    X509_STORE_CTX_free(check);
+    X509_STORE_free(store);
+    if (!trusted) {
+        X509_free(cert);
+        return fail(E_UNTRUSTED);
+    }
     sk_X509_push(((context *)p)->certs, cert);
     return 0;
 }

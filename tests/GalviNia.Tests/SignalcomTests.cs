@@ -149,6 +149,29 @@ namespace GalviNia.Tests
         }
 
         [Fact]
+        public void ARevokedCertificateNeitherSignsNorIsARecipient()
+        {
+            var pse = Path.Combine(dir, "pse");
+            var source = Source();
+            using (var host = new Host())
+            {
+                var cert = NewPseWithCertificate(host, pse, "пароль", "revoked");
+                File.WriteAllBytes(Path.Combine(server.Root, "ca.crl"), ca.Crl(File.ReadAllBytes(Path.Combine(server.Root, "revoked.cer"))));
+
+                var signed = host.Send("MultiSyncDataProcess", Sign(source, Host.TempDir(), pse, "пароль", cert, false));
+                Assert.Equal(50, (int)signed["resultcode"]);
+                Assert.Equal(12, (int)signed["cryptlibcode"]);
+                var encrypted = host.Send("MultiSyncDataProcess", MultiSyncDataProcessTests.Input(new Uri(source).AbsoluteUri, Host.TempDir(), "data.enc", extra: new
+                {
+                    provider = Provider(), decryptsession = Session(pse, "пароль"), process = new { usecrypt = true },
+                    recipient = new[] { new { caname = "testca", ca = server.Url + "ca.cer", crl = server.Url + "ca.crl", recipientcerturi = cert } }
+                }));
+                Assert.Equal(50, (int)encrypted["resultcode"]);
+                Assert.Contains("[12] Add recipient FAILED", encrypted["errtree"].ToString());
+            }
+        }
+
+        [Fact]
         public void ACertificateWithoutItsKeyAndAFolderWithoutAPseAreBadPsePaths()
         {
             var source = Source();
@@ -176,7 +199,9 @@ namespace GalviNia.Tests
                 // The password is not compared: the open session signs again without asking it.
                 Assert.Equal(0, (int)host.Send("MultiSyncDataProcess", Sign(source, Host.TempDir(), pse, "не тот", cert, false))["resultcode"]);
                 // Another CA name opens the session anew, and then the password counts.
-                Assert.Equal(90, (int)host.Send("MultiSyncDataProcess", Sign(source, Host.TempDir(), pse, "не тот", cert, false, "another"))["resultcode"]);
+                var refused = host.Send("MultiSyncDataProcess", Sign(source, Host.TempDir(), pse, "не тот", cert, false, "another"));
+                Assert.Equal(90, (int)refused["resultcode"]);
+                Assert.Equal(169, (int)refused["cryptlibcode"]);
             }
         }
 

@@ -14,7 +14,7 @@ using Org.BouncyCastle.X509.Extension;
 namespace GalviNia.Tests
 {
     /// <summary>
-    /// A certification authority for the tests: its certificate, an empty CRL, and certificates
+    /// A certification authority for the tests: its certificate, a CRL (empty, or revoking the certificates given), and certificates
     /// issued for the PKCS#10 requests that the program makes.
     /// </summary>
     sealed class TestCa
@@ -34,12 +34,16 @@ namespace GalviNia.Tests
 
         public byte[] Certificate => cert.GetEncoded();
 
-        public byte[] Crl()
+        public byte[] Crl(params byte[][] revoked)
         {
             var crl = new X509V2CrlGenerator();
             crl.SetIssuerDN(cert.SubjectDN);
             crl.SetThisUpdate(DateTime.UtcNow.AddMinutes(-5));
             crl.SetNextUpdate(DateTime.UtcNow.AddDays(1));
+            foreach (var issued in revoked)
+            {
+                crl.AddCrlEntry(new X509CertificateParser().ReadCertificate(issued).SerialNumber, DateTime.UtcNow.AddMinutes(-5), CrlReason.KeyCompromise);
+            }
             return crl.Generate(new Asn1SignatureFactory("SHA256WITHRSA", key.Private)).GetEncoded();
         }
 
