@@ -6,8 +6,9 @@ resource archive, of CA, CRL and certificate files, of source files, and the upl
 
 Listens on 127.0.0.1 (port 0: any free port) and prints "Serving on http://127.0.0.1:PORT/".
 - GET /path: the file under FILES, with the headers NetworkManager reads: CRC32 (the file's
-  CRC-32, in decimal), Content-Disposition (attachment; filename="<name>") and
-  SERVERRESPONSECODE: 0; a missing file gets 404 and {"result": "404", "message": ...}.
+  CRC-32, in decimal), Content-Disposition (attachment; filename="<name>", the name
+  percent-escaped in UTF-8) and SERVERRESPONSECODE: 0; a missing file gets 404 and
+  {"result": "404", "message": ...}.
   A request sent through a proxy carries an absolute URL: its path is served the same way, so a
   second instance can play the proxy.
 - GET /mespro.zip, with --library: a zip holding that file as mespro.dll, encrypted (PKWARE
@@ -26,7 +27,7 @@ import struct
 import sys
 import zlib
 from http.server import BaseHTTPRequestHandler, ThreadingHTTPServer
-from urllib.parse import unquote, urlsplit
+from urllib.parse import quote, unquote, urlsplit
 
 CRC_TABLE = []
 for n in range(256):
@@ -94,7 +95,7 @@ class Handler(BaseHTTPRequestHandler):
             with open(file, "rb") as f:
                 data = f.read()
         self.reply(200, data, [("CRC32", str(zlib.crc32(data))), ("SERVERRESPONSECODE", "0"),
-                               ("Content-Disposition", 'attachment; filename="%s"' % name),
+                               ("Content-Disposition", 'attachment; filename="%s"' % quote(name)),
                                ("Content-Type", "application/octet-stream")])
 
     def do_POST(self):

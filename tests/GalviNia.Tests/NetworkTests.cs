@@ -15,14 +15,14 @@ namespace GalviNia.Tests
             using (var server = new WebServer())
             using (var host = new Host())
             {
-                File.WriteAllText(Path.Combine(server.Root, "remote.txt"), "данные с сервера");
-                var saved = MultiSyncDataProcessTests.SavedPath(host.Send("MultiSyncDataProcess", MultiSyncDataProcessTests.Input(server.Url + "remote.txt", target, "", compress: "zip")));
-                Assert.Equal(Path.Combine(target, "remote.txt"), saved);
+                File.WriteAllText(Path.Combine(server.Root, "Счёт №5.txt"), "данные с сервера");
+                var saved = MultiSyncDataProcessTests.SavedPath(host.Send("MultiSyncDataProcess", MultiSyncDataProcessTests.Input(server.Url + "Счёт №5.txt", target, "", compress: "zip")));
+                Assert.Equal(Path.Combine(target, "Счёт №5.txt"), saved);
                 using (var zip = ZipFile.Read(saved))
                 using (var entry = new MemoryStream())
                 {
-                    zip["remote.txt"].Extract(entry);
-                    Assert.Equal(File.ReadAllBytes(Path.Combine(server.Root, "remote.txt")), entry.ToArray());
+                    zip["Счёт №5.txt"].Extract(entry);
+                    Assert.Equal(File.ReadAllBytes(Path.Combine(server.Root, "Счёт №5.txt")), entry.ToArray());
                 }
 
                 var missing = host.Send("MultiSyncDataProcess", MultiSyncDataProcessTests.Input(server.Url + "absent.txt", target, ""));
