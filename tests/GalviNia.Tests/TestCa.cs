@@ -14,8 +14,8 @@ using Org.BouncyCastle.X509.Extension;
 namespace GalviNia.Tests
 {
     /// <summary>
-    /// A certification authority for the tests: its certificate, a CRL (empty, or revoking the certificates given), and certificates
-    /// issued for the PKCS#10 requests that the program makes.
+    /// A certification authority for the tests: its certificate, a CRL (empty, or revoking the
+    /// certificates given), and certificates issued for the PKCS#10 requests that the program makes.
     /// </summary>
     sealed class TestCa
     {
