@@ -22,9 +22,9 @@ namespace GalviNia
                 return null!;
             }
 
-            var clientId = streamInput["clientId"]!.ToString();
-            var cmdid = streamInput["cmdid"]!.ToString();
-            var cmdname = streamInput["cmdname"]!.ToString();
+            var clientId = streamInput["clientId"]?.ToString();
+            var cmdid = streamInput["cmdid"]?.ToString();
+            var cmdname = streamInput["cmdname"]?.ToString();
             var input = streamInput["input"];
 
             JObject finalresult;
@@ -167,9 +167,9 @@ namespace GalviNia
                         Logout.Write(logType.Debug, string.Format("Input data ({0} bytes): ", byteBuffer.Length) + s);
                     }
 
-                    // If parsing fails, json stays an empty object, so the caller echoes it back
-                    // instead of stopping.
-                    json = JsonConvert.DeserializeObject<JObject>(s)!;
+                    // If parsing fails, or the frame is empty or null, json is an empty object, so
+                    // the caller echoes it back instead of stopping.
+                    json = JsonConvert.DeserializeObject<JObject>(s) ?? new JObject();
                 }
                 catch (Exception e)
                 {

@@ -58,6 +58,10 @@ namespace GalviNia.Tests
         {
             var cmdid = "cmd" + System.Threading.Interlocked.Increment(ref cmdCounter);
             var command = new JObject { ["clientId"] = clientId, ["cmdid"] = cmdid, ["cmdname"] = cmdname, ["input"] = input == null ? null : JToken.FromObject(input) };
+            if (cmdname == null)
+            {
+                command.Remove("cmdname");
+            }
             var data = Encoding.UTF8.GetBytes(command.ToString(Newtonsoft.Json.Formatting.None));
             var stdin = process.StandardInput.BaseStream;
             stdin.Write(BitConverter.GetBytes(data.Length), 0, 4);
@@ -77,7 +81,14 @@ namespace GalviNia.Tests
             var buffer = new byte[count];
             for (int read = 0; read < count;)
             {
-                int n = process.StandardOutput.BaseStream.Read(buffer, read, count - read);
+                // A program that stops answering fails the test instead of hanging it.
+                var pending = process.StandardOutput.BaseStream.ReadAsync(buffer, read, count - read);
+                if (!pending.Wait(TimeSpan.FromMinutes(2)))
+                {
+                    process.Kill();
+                    throw new TimeoutException("The program gave no reply: " + errors);
+                }
+                int n = pending.Result;
                 if (n <= 0)
                 {
                     if (process.WaitForExit(5000))

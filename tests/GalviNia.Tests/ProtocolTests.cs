@@ -10,6 +10,9 @@ namespace GalviNia.Tests
         {
             using (var host = new Host())
             {
+                // A command without its name is answered, and the next one is read.
+                Assert.Equal(10, (int)host.Send(null, new { })["resultcode"]);
+
                 var unknown = host.Send("NoSuchCommand", new { });
                 Assert.Equal(10, (int)unknown["resultcode"]);
                 Assert.StartsWith("[Plugin Error]", (string)unknown["errmsg"]);
