@@ -25,7 +25,7 @@ namespace GalviNia
 
         /// <summary>
         /// Rebuilt from the raw file content on every read. Missing or JSON-null keys get defaults:
-        /// port 11450, checksslcert false, show true, each browser true. Keys not listed here are
+        /// port 11450, checksslcert true, show true, each browser true. Keys not listed here are
         /// dropped. Adding keys to the returned objects does not change appConfig or the file.
         /// </summary>
         private JObject appConfigData
@@ -46,7 +46,7 @@ namespace GalviNia
 
                     ["network"] = new JObject()
                     {
-                        ["checksslcert"] = isNull(network["checksslcert"]) ? false : network["checksslcert"],
+                        ["checksslcert"] = isNull(network["checksslcert"]) ? true : network["checksslcert"],
                     },
 
                     ["tray"] = new JObject()
@@ -137,7 +137,7 @@ namespace GalviNia
 
         private void SaveConfig(string configPath, JObject data)
         {
-            string folderPath = Path.GetDirectoryName(configPath);
+            string folderPath = Path.GetDirectoryName(Path.GetFullPath(configPath));
             string configData = JsonConvert.SerializeObject(data, Newtonsoft.Json.Formatting.Indented);
 
             Logout.Write(logType.Debug, $"Создание файла конфигурации: {configPath}");

@@ -36,7 +36,7 @@ namespace GalviNia
                 JToken nw = isNull(config["network"]) ? new JObject() : config["network"];
                 return new JObject()
                 {
-                    ["checksslcert"] = isNull(nw["checksslcert"]) ? false : nw["checksslcert"],
+                    ["checksslcert"] = isNull(nw["checksslcert"]) ? true : nw["checksslcert"],
                 };
             }
         }
@@ -74,7 +74,7 @@ namespace GalviNia
                 if (!File.Exists(configPath)) // Конфига нет -> запишем текущие настройки
                 {
                     Logout.Write(logType.Warn, "(ConfigManager) Файл конфигурации не найден, будет создан новый.");
-                    Directory.CreateDirectory(Path.GetDirectoryName(configPath)); // создание папки
+                    Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(configPath))); // создание папки
                     string fileData = JsonConvert.SerializeObject(new JObject() // сериализация конфигурационных данных
                     {
                         ["websocket"] = WebSocket,
@@ -88,7 +88,7 @@ namespace GalviNia
                 Logout.Write(logType.Debug, "Обновление данных конфигурации... (Path: " + configPath + ")");
                 var fileText = File.ReadAllText(configPath);
 
-                config = JsonConvert.DeserializeObject<JObject>(fileText);
+                config = JsonConvert.DeserializeObject<JObject>(fileText) ?? new JObject();
 
                 ConfigLastInit = DateTime.Now; // Время последнего обновления конфигурации
             }
@@ -111,7 +111,7 @@ namespace GalviNia
                 if (!File.Exists(proxyConfigPath)) // Конфига нет -> запишем текущие настройки
                 {
                     Logout.Write(logType.Warn, "(ConfigManager) Файл конфигурации proxy не найден, будет создан новый.");
-                    Directory.CreateDirectory(Path.GetDirectoryName(proxyConfigPath)); // создание папки
+                    Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(proxyConfigPath))); // создание папки
                     string fileData = JsonConvert.SerializeObject(Proxy, Formatting.Indented); // сериализация конфигурационных данных
                     File.WriteAllText(proxyConfigPath, fileData); // сохранение конфигурационных данных
                     return;
@@ -121,7 +121,7 @@ namespace GalviNia
                 Logout.Write(logType.Debug, "Обновление данных конфигурации proxy... (Path: " + proxyConfigPath + ")");
                 var fileText = File.ReadAllText(proxyConfigPath);
 
-                proxyConfig = JsonConvert.DeserializeObject<JObject>(fileText);
+                proxyConfig = JsonConvert.DeserializeObject<JObject>(fileText) ?? new JObject();
                 ProxyLastInit = DateTime.Now; // Время последнего обновления конфигурации
             }
             catch (Exception e)

@@ -87,7 +87,7 @@ namespace GalviNia
                     // The file is read and written as windows-1251, so both sides must keep the
                     // same encoding.
                     var data = File.ReadAllText(userConfigPath, Encoding.GetEncoding("windows-1251"));
-                    userConfig = JsonConvert.DeserializeObject<JObject>(data);
+                    userConfig = JsonConvert.DeserializeObject<JObject>(data) ?? new JObject();
                 }
                 else 
                 {
@@ -111,7 +111,7 @@ namespace GalviNia
 
         private void SaveConfig(string configPath, JObject data)
         {
-            string configPathDir = Path.GetDirectoryName(configPath);
+            string configPathDir = Path.GetDirectoryName(Path.GetFullPath(configPath));
             string configStr = JsonConvert.SerializeObject(data, Formatting.Indented);
             // Creates the directory so the first save works on a fresh profile.
             Directory.CreateDirectory(configPathDir);
