@@ -720,13 +720,14 @@ namespace GalviNia
                 throw new CryptographyServiceException("Не найдено файлов для операции SyncProcess");
             }
             // With several files, a file target becomes a subfolder named after targetFileName
-            // without its extension, e.g. out\report.zip gives out\report.
+            // without its extension, e.g. out\report.zip gives out\report; without a
+            // targetFileName the files go into the target folder itself.
             if (dataPathList.Count > 1)
             {
                 if (targetURI.Scheme == "file")
                 {
                     string targetDir = (targetURI.LocalPath);
-                    targetURI = new Uri(Path.Combine(targetDir, Path.GetFileNameWithoutExtension(targetFileName)));
+                    targetURI = new Uri(Path.Combine(targetDir, Path.GetFileNameWithoutExtension(targetFileName ?? "")));
                 }
                 // An HTTP target accepts exactly one file per call, so a multi-file archive cannot
                 // be uploaded.

@@ -31,13 +31,18 @@ namespace GalviNia
                         if (rename)
                         {
                             String newName = String.Format("file{0}_0000", i) + Path.GetExtension(fileName);
-                            for (Int32 state = 1; state < 9999 && File.Exists(destFile); state++)
+                            for (Int32 state = 1; state < 9999 && File.Exists(Path.Combine(toDir, newName)); state++)
                             {
                                 newName = String.Format("file{0}_{1}", i, state.ToString("0000")) + Path.GetExtension(fileName);
                             }
                             destFile = Path.Combine(toDir, newName);
                             Logout.Write(logType.Debug, "zip file rename: (" + fileName + ") => (" + newName + ")");
                             extractFiles[i].FileName = newName;
+                        }
+                        else
+                        {
+                            // Extracted and named under its bare name, so it lands at destFile.
+                            extractFiles[i].FileName = fileName;
                         }
                         if (File.Exists(destFile))
                         {
@@ -46,7 +51,7 @@ namespace GalviNia
                         }
                         Logout.Write(logType.Debug, "Decompressing file: (" + unpackName + ") => (" + destFile + ")");
                         extractFiles[i].ExtractWithPassword(toDir, ExtractExistingFileAction.OverwriteSilently , password);
-                        files.Add(unpackName, destFile);
+                        files.Add(fileName, destFile);
                     }
                 }
             }
@@ -133,7 +138,7 @@ namespace GalviNia
                 Logout.Write(logType.Info, String.Format("File to compress (exsit: {0}) = ", File.Exists(filePath)) + filePath);
                 using (FileStream inputFileStream = File.OpenRead(filePath))
                 {
-                    Directory.CreateDirectory(Path.GetDirectoryName(gZipPath));
+                    Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(gZipPath)));
                     using (FileStream outputFileStream = File.Create(gZipPath))
                     {
                         using (GZipStream gZipStream = new GZipStream(outputFileStream, CompressionMode.Compress, CompressionLevel.Default))

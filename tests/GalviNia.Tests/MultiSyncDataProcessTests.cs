@@ -70,7 +70,7 @@ namespace GalviNia.Tests
             var archive = Path.Combine(dir, "several.zip");
             using (var zip = new ZipFile())
             {
-                zip.AddEntry("one.txt", "первый");
+                zip.AddEntry("docs/one.txt", "первый");
                 zip.AddEntry("two.txt", "второй");
                 zip.Save(archive);
             }
@@ -78,7 +78,13 @@ namespace GalviNia.Tests
             {
                 var reply = host.Send("MultiSyncDataProcess", Input(new Uri(archive).AbsoluteUri, dir, "bundle.zip", decompress: "zip"));
                 Assert.Equal(Path.Combine(dir, "bundle", "one.txt"), SavedPath(reply, 0));
+                Assert.Equal("первый", File.ReadAllText(SavedPath(reply, 0)));
                 Assert.Equal("второй", File.ReadAllText(SavedPath(reply, 1)));
+
+                // Without a target file name the files go into the target folder itself.
+                var target = Host.TempDir();
+                var unnamed = host.Send("MultiSyncDataProcess", Input(new Uri(archive).AbsoluteUri, target, null, decompress: "zip"));
+                Assert.Equal(Path.Combine(target, "two.txt"), SavedPath(unnamed, 1));
             }
         }
 
