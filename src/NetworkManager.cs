@@ -194,6 +194,8 @@ namespace GalviNia
         }
         public static Stream DownloadData(Uri adress)
         {
+            // Closed on any failure below; on success the caller disposes the returned stream.
+            WebResponse response = null;
             try
             {
                 Logout.Write(logType.Info, "(Network) --> DowndloadData");
@@ -202,7 +204,6 @@ namespace GalviNia
 
                 Logout.Write(logType.Debug, "(Network) ------------ Response ----------- ");
                 #region RESPONSE-BEGIN
-                WebResponse response = null;
                 try
                 {
                     response = request.GetResponse();
@@ -262,7 +263,7 @@ namespace GalviNia
                 lastFileName = response.Headers["Content-Disposition"];
                 if (!String.IsNullOrEmpty(lastFileName))
                 {
-                    lastFileName = Uri.UnescapeDataString(Regex.Split(lastFileName, "filename=\"(.+)\"")[1]);
+                    lastFileName = Uri.UnescapeDataString(Regex.Split(lastFileName, "filename=\"?([^\";]+)\"?")[1]);
                 }
                 else
                 {
@@ -279,6 +280,7 @@ namespace GalviNia
             }
             catch (Exception e)
             {
+                response?.Close();
                 throw new NetworkException("(Network) При запросе на сервер произошла ошибка. ", e);
             }
         }

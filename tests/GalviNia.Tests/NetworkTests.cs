@@ -29,6 +29,14 @@ namespace GalviNia.Tests
                 Assert.Equal(70, (int)missing["resultcode"]);
                 Assert.Contains("File not found: /absent.txt", missing["errtree"].ToString());
             }
+
+            // A file name without quotes names the file too.
+            using (var server = new OneReplyServer(200, "тело", "Content-Disposition", "attachment; filename=plain.txt"))
+            using (var host = new Host())
+            {
+                var saved = MultiSyncDataProcessTests.SavedPath(host.Send("MultiSyncDataProcess", MultiSyncDataProcessTests.Input(server.Url + "x", target, "")));
+                Assert.Equal(Path.Combine(target, "plain.txt"), saved);
+            }
         }
 
         [Fact]
@@ -57,12 +65,29 @@ namespace GalviNia.Tests
         [Fact]
         public void ADownloadWhoseChecksumDoesNotMatchFails()
         {
-            using (var server = new OneReplyServer(200, "тело", crc32: "1"))
+            using (var server = new OneReplyServer(200, "тело", "CRC32", "1"))
             using (var host = new Host())
             {
                 var reply = host.Send("MultiSyncDataProcess", MultiSyncDataProcessTests.Input(server.Url + "file.txt", Host.TempDir(), "file.txt"));
                 Assert.Equal(70, (int)reply["resultcode"]);
                 Assert.Contains("Контрольные суммы", reply["errtree"].ToString());
+            }
+        }
+
+        [Fact]
+        public void AResponseThatFailsItsChecksFreesItsConnection()
+        {
+            using (var server = new OneReplyServer(200, new string('x', 1 << 20), "CRC32", "abc"))
+            using (var host = new Host())
+            {
+                // More failed downloads than the connections a host may hold at once: each fails
+                // on its header, none waits for a connection.
+                for (int i = 0; i < 3; i++)
+                {
+                    var reply = host.Send("MultiSyncDataProcess", MultiSyncDataProcessTests.Input(server.Url + "file.txt", Host.TempDir(), "file.txt"));
+                    Assert.Equal(70, (int)reply["resultcode"]);
+                    Assert.Contains("Input string was not in a correct format", reply["errtree"].ToString());
+                }
             }
         }
 

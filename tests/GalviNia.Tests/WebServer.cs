@@ -51,7 +51,8 @@ namespace GalviNia.Tests
     }
 
     /// <summary>
-    /// A listener that gives every request the same answer, for replies the stand-in never gives.
+    /// A listener that gives every request the same answer, for replies the stand-in never gives;
+    /// headers are given as name, value pairs.
     /// </summary>
     sealed class OneReplyServer : IDisposable
     {
@@ -59,7 +60,7 @@ namespace GalviNia.Tests
 
         public string Url { get; }
 
-        public OneReplyServer(int status, string body, string crc32 = null)
+        public OneReplyServer(int status, string body, params string[] headers)
         {
             var free = new TcpListener(IPAddress.Loopback, 0);
             free.Start();
@@ -75,9 +76,9 @@ namespace GalviNia.Tests
                     new StreamReader(context.Request.InputStream).ReadToEnd();
                     var data = Encoding.UTF8.GetBytes(body);
                     context.Response.StatusCode = status;
-                    if (crc32 != null)
+                    for (int i = 0; i < headers.Length; i += 2)
                     {
-                        context.Response.Headers["CRC32"] = crc32;
+                        context.Response.Headers[headers[i]] = headers[i + 1];
                     }
                     context.Response.OutputStream.Write(data, 0, data.Length);
                     context.Response.Close();
