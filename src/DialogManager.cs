@@ -28,7 +28,7 @@ namespace GalviNia
         {
             X509Store x509Store = new X509Store(StoreName.My, StoreLocation.CurrentUser);
             x509Store.Open(OpenFlags.ReadOnly);
-            X509Certificate2Collection findCollection = X509Certificate2UI.SelectFromCollection(x509Store.Certificates, "Хранилище сертификатов", "Выберите сертификат для дальнейшего выполнения опирации", X509SelectionFlag.SingleSelection, dialogParent.Handle);
+            X509Certificate2Collection findCollection = X509Certificate2UI.SelectFromCollection(x509Store.Certificates, string.IsNullOrEmpty(title) ? "Хранилище сертификатов" : title, string.IsNullOrEmpty(message) ? "Выберите сертификат для дальнейшего выполнения опирации" : message, X509SelectionFlag.SingleSelection, dialogParent.Handle);
             x509Store.Close();
             return findCollection;
         }

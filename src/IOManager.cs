@@ -113,7 +113,7 @@ namespace GalviNia
         }
         public static void SaveFile(String path, Stream fileStream)
         {
-            using (FileStream fs = File.OpenWrite(path))
+            using (FileStream fs = File.Create(path))
             {
                 fileStream.CopyTo(fs);
             }

@@ -13,8 +13,9 @@ namespace GalviNia
         public static void Report(String log, String path, String fileName)
         {
             Directory.CreateDirectory(path);
-            if (fileWriter == null)
+            if (fileWriter == null || LogFilePath != Path.Combine(path, fileName))
             {
+                fileWriter?.Dispose();
                 fileWriter = new StreamWriter(Path.Combine(path, fileName), true, System.Text.Encoding.UTF8);
             }
             LogFilePath = Path.Combine(path, fileName);
