@@ -85,7 +85,7 @@ namespace GalviNia
         /// asking again.
         /// </summary>
         private string validPSEDirectory = "";
-        private string validPsePassword = "";
+        internal string validPsePassword { get; private set; } = "";
         private string currentSenderCertPath = "";
         private List<string> currentRecipientCertPath = new List<string>();
 

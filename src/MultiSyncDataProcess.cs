@@ -275,7 +275,7 @@ namespace GalviNia
             //Set input data for open decrypt session
             string decPseDir = null;
             // Local copies of the cached session settings. They change as sessions are opened
-            // during this call and are written back only at the end.
+            // during this call and are written back once the sessions are set.
             string lastUsedPseDir = cryptService.lastPseDir;
 
             string lastAcName = cryptService.lastAcName;
@@ -294,11 +294,11 @@ namespace GalviNia
                     bool equalParams = cryptService.lastPseDir == pseDir &&
                                        cryptService.lastAcName == acName &&
                                        cryptService.lastCAUrls == caUrls &&
-                                       cryptService.lastCRLUrls == crlUrls;
+                                       cryptService.lastCRLUrls == crlUrls &&
+                                       cryptService.validPsePassword == passPin;
 
                     // A session is reused across requests only when it is still open and psedir,
-                    // acname, ca and crl all match the cached values. The password is not part of
-                    // the comparison.
+                    // acname, ca, crl and the password all match those of the open session.
                     if (!cryptService.SessionIsOpened || !equalParams)
                     {
                         if (cryptService.SessionIsOpened)
@@ -356,7 +356,8 @@ namespace GalviNia
                         bool equalParams = lastUsedPseDir == pseDir &&
                                        lastAcName == acName &&
                                        lastCAUrls == caUrls &&
-                                       lastCRLUrls == crlUrls;
+                                       lastCRLUrls == crlUrls &&
+                                       cryptService.validPsePassword == passPin;
                         Logout.Write(logType.Debug, string.Format("Session cache: isEqualParams = {0}, isOpened = {1}, checkCertAccess = {2}", equalParams, cryptService.SessionIsOpened, onlyCheckCertAccess));
                         // Reopen only when no session is open or the requested settings differ
                         // from what is cached. In key-access mode the open session is left in
@@ -418,7 +419,12 @@ namespace GalviNia
             }
             // флаг режима проверки прав доступа на ключе выставляется раньше
 
-
+            // The settings of the sessions opened above are written back before anything else
+            // can throw, in key-access mode too, so the cache always describes the open session.
+            cryptService.lastPseDir = lastUsedPseDir;
+            cryptService.lastAcName = lastAcName;
+            cryptService.lastCAUrls = lastCAUrls;
+            cryptService.lastCRLUrls = lastCRLUrls;
 
             if (onlyCheckCertAccess)
             {
@@ -446,17 +452,6 @@ namespace GalviNia
 
                 output = cryptService.MultiSyncDataProcess(removeSign, preUseCrypt, preUseCompress, preCompressAlg, inputString, inputIsString, inputUri, targetUri, targetSignUri, 
                                                             targetFileName, inArchiveFileName, useSign, useSeparateSign, useAttrSign, useCrypt, useCompress, compressAlg);
-
-
-
-                // The session settings are written back to cryptService only after
-                // MultiSyncDataProcess returns. If it throws, the cached values keep their old
-                // state. In key-access mode they are never written back, even when a session was
-                // opened.
-                cryptService.lastPseDir = lastUsedPseDir;
-                cryptService.lastAcName = lastAcName;
-                cryptService.lastCAUrls = lastCAUrls;
-                cryptService.lastCRLUrls = lastCRLUrls;
             }
 
         }

@@ -196,12 +196,30 @@ namespace GalviNia.Tests
                 var cert = NewPseWithCertificate(host, pse, "пароль", "signer");
                 Assert.Equal(0, (int)host.Send("MultiSyncDataProcess", Sign(source, Host.TempDir(), pse, "пароль", cert, false))["resultcode"]);
 
-                // The password is not compared: the open session signs again without asking it.
-                Assert.Equal(0, (int)host.Send("MultiSyncDataProcess", Sign(source, Host.TempDir(), pse, "не тот", cert, false))["resultcode"]);
-                // Another CA name opens the session anew, and then the password counts.
-                var refused = host.Send("MultiSyncDataProcess", Sign(source, Host.TempDir(), pse, "не тот", cert, false, "another"));
+                // The password is compared too: another one opens the session anew and is checked.
+                var refused = host.Send("MultiSyncDataProcess", Sign(source, Host.TempDir(), pse, "не тот", cert, false));
                 Assert.Equal(90, (int)refused["resultcode"]);
                 Assert.Equal(169, (int)refused["cryptlibcode"]);
+                Assert.Equal(0, (int)host.Send("MultiSyncDataProcess", Sign(source, Host.TempDir(), pse, "пароль", cert, false))["resultcode"]);
+            }
+        }
+
+        [Fact]
+        public void ASessionOpenedForOtherKeysIsNotTakenForTheCachedOne()
+        {
+            var pse = Path.Combine(dir, "pse");
+            var other = Path.Combine(dir, "other");
+            var source = Source();
+            using (var host = new Host())
+            {
+                var cert = NewPseWithCertificate(host, pse, "пароль", "signer");
+                var otherCert = NewPseWithCertificate(host, other, "другой", "other");
+                Assert.Equal(0, (int)host.Send("MultiSyncDataProcess", Sign(source, Host.TempDir(), pse, "пароль", cert, false))["resultcode"]);
+
+                // A key-access check opens the other PSE.
+                var check = host.Send("MultiSyncDataProcess", new { provider = Provider(), signsession = Session(other, "другой"), signcert = new { usercerturi = otherCert } });
+                Assert.Equal(0, (int)check["resultcode"]);
+                Assert.Equal(0, (int)host.Send("MultiSyncDataProcess", Sign(source, Host.TempDir(), pse, "пароль", cert, false))["resultcode"]);
             }
         }
 
@@ -216,6 +234,10 @@ namespace GalviNia.Tests
             CryptoLibraryNative.Initializate(null);
             CryptoLibraryNative.GeneratePSE(pse, "пароль");
             CryptoLibraryNative.NewPSEKeysGeneration(new CryptoLibraryDistinguishedInfo { CommonName = "own key password" }, false, pse, "пароль", Path.Combine(pse, "key.pem"), "пароль", request, false);
+            // A key whose password is not the PSE's is added with both.
+            var ownKey = Path.Combine(dir, "own.key");
+            CryptoLibraryNative.NewPSEKeysGeneration(new CryptoLibraryDistinguishedInfo { CommonName = "another password" }, false, pse, "пароль", ownKey, "ключ", Path.Combine(dir, "own.req"), false);
+            CryptoLibraryNative.AddPSEPrivateKey(pse, "пароль", ownKey, "ключ");
             CryptoLibraryNative.Finalizate();
             File.WriteAllBytes(Path.Combine(server.Root, "own.cer"), ca.Issue(File.ReadAllText(request)));
 
