@@ -470,7 +470,7 @@ namespace GalviNia
 
 			Logout.Write(logType.Debug, "PsePath: " + psePath);
 			Logout.Write(logType.Debug, "KeyPath: " + keyPath);
-			int ret = CryptoLibraryBridge.addPSEPrivateKeyEx(psePath, keyPassword, keyPath, keyPassword);
+			int ret = CryptoLibraryBridge.addPSEPrivateKeyEx(psePath, psePassword, keyPath, keyPassword);
 
 			// The passwords are cleared before the result is checked, so they are gone on failure
 			// as well as on success.
@@ -734,6 +734,7 @@ namespace GalviNia
 
 			if (pathsOfCerts.Length == 0)
 			{
+				CryptoLibraryBridge.freeSignCTX(sign_ctx);
 				throw new CryptoLibraryNativeException("No certificates to create sign");
 			}
 
@@ -791,6 +792,7 @@ namespace GalviNia
 			}
 			if (pathsOfCerts.Length == 0)
 			{
+				CryptoLibraryBridge.freeSignCTX(sign_ctx);
 				throw new CryptoLibraryNativeException("No certificates for verify sign");
 			}
 

@@ -113,7 +113,7 @@ namespace GalviNia
                 {
                     throw new BadPsePasswordException("Введен не верный пароль от контейнера с ключами. ", null);
                 }
-                throw new CryptographyException(ex.Message, null);
+                throw new CryptographyException(ex.Message, ex);
             }
         }
 
