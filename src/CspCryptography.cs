@@ -234,14 +234,6 @@ namespace GalviNia
                     try
                     {
                         tempPrivateKey.Pin = password;
-                        if (flags == AddPrivateKeyParams.Open)
-                        {
-                            tempPrivateKey.Verify(X509PrivateKeyVerify.VerifySilent);
-                            Logout.Write(logType.Debug, "Open Private key...");
-                            tempPrivateKey.Open();
-
-                            PrivateKey = tempPrivateKey;
-                        }
                     }
                     catch (Exception ex)
                     {
@@ -250,6 +242,16 @@ namespace GalviNia
 
                     foreach (var symb in password)
                         securePwd.AppendChar(symb);                    
+                }
+
+                // Opened with or without a password; a missing container or a wrong PIN fails here.
+                if (flags == AddPrivateKeyParams.Open)
+                {
+                    tempPrivateKey.Verify(X509PrivateKeyVerify.VerifySilent);
+                    Logout.Write(logType.Debug, "Open Private key...");
+                    tempPrivateKey.Open();
+
+                    PrivateKey = tempPrivateKey;
                 }
 
                 if (flags == AddPrivateKeyParams.Create)
@@ -490,12 +492,15 @@ namespace GalviNia
                 // По умолчанию использовать utf-8, т.к. юникод                        
                 msg = System.Text.Encoding.GetEncoding("utf-8").GetBytes(data);
 
-                // Append ext data type and it's length to extenstion body
-                combinedMsg = new byte[msg.Length + 2];
+                // Append ext data type and it's length to extenstion body: one byte below 128,
+                // else 0x81 or 0x82 and the length in one or two bytes (DER)
+                byte[] length = msg.Length < 0x80 ? new[] { (byte)msg.Length }
+                    : msg.Length < 0x100 ? new byte[] { 0x81, (byte)msg.Length } : new byte[] { 0x82, (byte)(msg.Length >> 8), (byte)msg.Length };
+                combinedMsg = new byte[msg.Length + 1 + length.Length];
                 combinedMsg[0] = 0x0C;
-                combinedMsg[1] = (byte)msg.Length;
+                length.CopyTo(combinedMsg, 1);
 
-                msg.CopyTo(combinedMsg, 2);
+                msg.CopyTo(combinedMsg, 1 + length.Length);
             }
 
             if (msg == null)

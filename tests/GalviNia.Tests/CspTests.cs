@@ -88,10 +88,16 @@ namespace GalviNia.Tests
         [Fact]
         public void QueryCertificateMakesAContainerOnce()
         {
-            var request = Query("container", "1234", new { surname = "Петров", qualifiedcert = true, subjectsigntool = "Средство" });
+            var signTool = string.Concat(Enumerable.Repeat("Средство ", 10));
+            var request = Query("container", "1234", new { surname = "Петров", qualifiedcert = true, subjectsigntool = signTool });
             var cert = new X509Certificate2(ca.Issue((string)request["output"]["certificate"]));
             Assert.Contains("CN=Иван Петров", cert.Subject);
             Assert.Contains("SN=Петров", cert.Subject);
+            // A sign tool longer than 127 bytes keeps its whole length in the extension.
+            var pem = (string)request["output"]["certificate"];
+            var pkcs10 = (Org.BouncyCastle.Pkcs.Pkcs10CertificationRequest)new Org.BouncyCastle.OpenSsl.PemReader(new StringReader(pem.Substring(pem.IndexOf("-----BEGIN", StringComparison.Ordinal)))).ReadObject();
+            var tool = pkcs10.GetRequestedExtensions().GetExtension(new Org.BouncyCastle.Asn1.DerObjectIdentifier("1.2.643.100.111"));
+            Assert.Equal(signTool, Org.BouncyCastle.Asn1.DerUtf8String.GetInstance(Org.BouncyCastle.Asn1.Asn1Object.FromByteArray(tool.Value.GetOctets())).GetString());
 
             Assert.Equal(130, (int)Query("container", "1234")["resultcode"]);
             Assert.Equal(130, (int)Query("other", "1234", new { qualifiedcert = true })["resultcode"]);
@@ -142,13 +148,14 @@ namespace GalviNia.Tests
             var source = Path.Combine(Host.TempDir(), "source.txt");
             File.WriteAllText(source, "данные для CSP");
             var original = File.ReadAllBytes(source);
-            Func<bool, object> sign = separate => MultiSyncDataProcessTests.Input(new Uri(source).AbsoluteUri, Host.TempDir(), "signed.txt", extra: new
+            Func<bool, string, object> sign = (separate, pin) => MultiSyncDataProcessTests.Input(new Uri(source).AbsoluteUri, Host.TempDir(), "signed.txt", extra: new
             {
-                provider, signsession = Session("container", "1234"), signcert = new { usercerturi = server.Url + "container.cer" },
+                provider, signsession = Session("container", pin), signcert = new { usercerturi = server.Url + "container.cer" },
                 process = new { usesign = true, useseparatesign = separate, useattrsign = true }
             });
 
-            var attached = MultiSyncDataProcessTests.SavedPath(host.Send("MultiSyncDataProcess", sign(false)));
+            Assert.Equal(90, (int)host.Send("MultiSyncDataProcess", sign(false, "0000"))["resultcode"]);
+            var attached = MultiSyncDataProcessTests.SavedPath(host.Send("MultiSyncDataProcess", sign(false, "1234")));
             var cms = new SignedCms();
             cms.Decode(File.ReadAllBytes(attached));
             cms.CheckSignature(true);
@@ -157,7 +164,7 @@ namespace GalviNia.Tests
             var removed = host.Send("MultiSyncDataProcess", MultiSyncDataProcessTests.Input(new Uri(attached).AbsoluteUri, Host.TempDir(), "plain.txt", extra: new { provider, signsession = Session("container", "1234"), preprocess = new { removesign = true } }));
             Assert.Equal(original, File.ReadAllBytes(MultiSyncDataProcessTests.SavedPath(removed)));
 
-            var detached = host.Send("MultiSyncDataProcess", sign(true))["output"]["processarray"][0];
+            var detached = host.Send("MultiSyncDataProcess", sign(true, "1234"))["output"]["processarray"][0];
             var detachedCms = new SignedCms(new ContentInfo(original), true);
             detachedCms.Decode(File.ReadAllBytes((string)detached["signfile"]["path"]));
             detachedCms.CheckSignature(true);
