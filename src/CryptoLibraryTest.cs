@@ -77,7 +77,7 @@ namespace GalviNia
 
                 // deinitialize
                 Finalizate();
-                Logout.Write(logType.Info, "<-- DataSignTest result: [Test passed]", logPath, logFileName);
+                Logout.Write(logType.Info, "<-- BadPasswordTest result: [Test FAILED] the wrong password was accepted", logPath, logFileName);
             }
             catch (Exception e)
             {
@@ -162,7 +162,7 @@ namespace GalviNia
 
 
                 // Проверка отделенной подписи с неправильным сертификатом
-                bool isBad = CryptoLibraryNative.CheckSign(signaturePath, signaturePath, new string[] { recipient1CertPath });
+                bool isBad = CryptoLibraryNative.CheckSign(sourceDataPath, signaturePath, new string[] { recipient1CertPath });
                 if (!isBad) { Logout.Write(logType.Debug, "(Test) CheckSign (Detached) wrong certificate - false (success)", logPath, logFileName); } // проверка прошла успешно
                 else { Logout.Write(logType.Warn, "(Test) CheckSign (Detached) wrong certificate - true (FAILED)", logPath, logFileName); }
 
@@ -195,7 +195,8 @@ namespace GalviNia
 
                 // deinitialize
                 Finalizate();
-                Logout.Write(logType.Info, "<-- DataSignTest result: [Test passed]", logPath, logFileName);
+                bool passed = isCorrect && !isBad && isCorrectAttached && hashActualFile == hashDecryptedFile;
+                Logout.Write(logType.Info, "<-- DataSignTest result: [Test " + (passed ? "passed" : "FAILED") + "]", logPath, logFileName);
             }
             catch (CryptoLibraryNativeException e)
             {

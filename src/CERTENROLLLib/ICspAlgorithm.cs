@@ -11,7 +11,7 @@ namespace CERTENROLLLib
     public enum AlgorithmFlags
     {
         AlgorithmFlagsNone = 0,
-        AlgorithmFlagsWrap = 1,
+        AlgorithmFlagsWrap = 0x10000,
     }
 
     /// <summary>
