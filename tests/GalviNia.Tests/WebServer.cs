@@ -73,15 +73,26 @@ namespace GalviNia.Tests
                 while (listener.IsListening)
                 {
                     var context = listener.GetContext();
-                    new StreamReader(context.Request.InputStream).ReadToEnd();
-                    var data = Encoding.UTF8.GetBytes(body);
-                    context.Response.StatusCode = status;
-                    for (int i = 0; i < headers.Length; i += 2)
+                    // Each request is answered on its own, and a client that hangs up before the
+                    // whole body is sent stops only its own answer.
+                    Task.Run(() =>
                     {
-                        context.Response.Headers[headers[i]] = headers[i + 1];
-                    }
-                    context.Response.OutputStream.Write(data, 0, data.Length);
-                    context.Response.Close();
+                        try
+                        {
+                            new StreamReader(context.Request.InputStream).ReadToEnd();
+                            var data = Encoding.UTF8.GetBytes(body);
+                            context.Response.StatusCode = status;
+                            for (int i = 0; i < headers.Length; i += 2)
+                            {
+                                context.Response.Headers[headers[i]] = headers[i + 1];
+                            }
+                            context.Response.OutputStream.Write(data, 0, data.Length);
+                            context.Response.Close();
+                        }
+                        catch (Exception)
+                        {
+                        }
+                    });
                 }
             });
         }
