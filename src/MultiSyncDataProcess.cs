@@ -350,9 +350,9 @@ namespace GalviNia
                     // session, so a reused session does not count.
                     if (decPseDir != pseDir)
                     {
-                        // Compared against the local lastXxx copies, not the cryptService fields.
-                        // A decrypt session opened earlier in this same call has already updated
-                        // these copies.
+                        // Compared against the local lastXxx copies, not the cryptService fields,
+                        // and the password of the open session. A decrypt session opened earlier
+                        // in this same call has already updated these copies and that password.
                         bool equalParams = lastUsedPseDir == pseDir &&
                                        lastAcName == acName &&
                                        lastCAUrls == caUrls &&
