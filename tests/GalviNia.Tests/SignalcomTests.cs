@@ -190,10 +190,12 @@ namespace GalviNia.Tests
         public void AnOpenSignSessionIsReusedWhileItsSettingsStayTheSame()
         {
             var pse = Path.Combine(dir, "pse");
+            var other = Path.Combine(dir, "other");
             var source = Source();
             using (var host = new Host())
             {
                 var cert = NewPseWithCertificate(host, pse, "пароль", "signer");
+                var otherCert = NewPseWithCertificate(host, other, "пароль", "other");
                 Assert.Equal(0, (int)host.Send("MultiSyncDataProcess", Sign(source, Host.TempDir(), pse, "пароль", cert, false))["resultcode"]);
 
                 // The password is compared too: another one opens the session anew and is checked.
@@ -201,23 +203,10 @@ namespace GalviNia.Tests
                 Assert.Equal(90, (int)refused["resultcode"]);
                 Assert.Equal(169, (int)refused["cryptlibcode"]);
                 Assert.Equal(0, (int)host.Send("MultiSyncDataProcess", Sign(source, Host.TempDir(), pse, "пароль", cert, false))["resultcode"]);
-            }
-        }
 
-        [Fact]
-        public void ASessionOpenedForOtherKeysIsNotTakenForTheCachedOne()
-        {
-            var pse = Path.Combine(dir, "pse");
-            var other = Path.Combine(dir, "other");
-            var source = Source();
-            using (var host = new Host())
-            {
-                var cert = NewPseWithCertificate(host, pse, "пароль", "signer");
-                var otherCert = NewPseWithCertificate(host, other, "другой", "other");
-                Assert.Equal(0, (int)host.Send("MultiSyncDataProcess", Sign(source, Host.TempDir(), pse, "пароль", cert, false))["resultcode"]);
-
-                // A key-access check opens the other PSE.
-                var check = host.Send("MultiSyncDataProcess", new { provider = Provider(), signsession = Session(other, "другой"), signcert = new { usercerturi = otherCert } });
+                // A key-access check opens another PSE with the same password, and the next signing
+                // opens this one anew.
+                var check = host.Send("MultiSyncDataProcess", new { provider = Provider(), signsession = Session(other, "пароль"), signcert = new { usercerturi = otherCert } });
                 Assert.Equal(0, (int)check["resultcode"]);
                 Assert.Equal(0, (int)host.Send("MultiSyncDataProcess", Sign(source, Host.TempDir(), pse, "пароль", cert, false))["resultcode"]);
             }
