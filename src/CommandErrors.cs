@@ -18,8 +18,7 @@ namespace GalviNia
             }
             else
             {
-                int errorCode = errorCodeByType[error.GetType()];
-                return errorCode;
+                return errorCodeByType[error.GetType()];
             }
         }
 
@@ -29,7 +28,7 @@ namespace GalviNia
         /// </summary>
         public static int errorUnknown { get; } = 999;
         public static int errorCMDNotFound { get; } = 10;
-        public static int errorDifferentСlientId { get; } = 20;
+        public static int errorDifferentClientId { get; } = 20;
         public static int errorInvalidParameters { get; } = 30;
         public static int errorCryptography { get; } = 40;
         public static int errorCryptographyService { get; } = 50;
@@ -50,7 +49,7 @@ namespace GalviNia
         static private Dictionary<Type, int> errorCodeByType = new Dictionary<Type, int>
         {
             {typeof(CmdNotFoundException), CommandErrors.errorCMDNotFound },
-            {typeof(DifferentClientIdException), CommandErrors.errorDifferentСlientId },
+            {typeof(DifferentClientIdException), CommandErrors.errorDifferentClientId },
             {typeof(InvalidParameterException), CommandErrors.errorInvalidParameters },
             {typeof(CryptographyException), CommandErrors.errorCryptography },
             {typeof(CryptographyServiceException), CommandErrors.errorCryptographyService },
