@@ -350,7 +350,7 @@ namespace GalviNia
 			CheckInitialized();
 
 			Logout.Write(logType.Info, "path = " + pathPSE);
-			uint flags = (uint)(0x00000001);
+			uint flags = 0x00000001;
 			// The store is created with the given password; any non-zero result is thrown with
 			// that code.
 			int ret = CryptoLibraryBridge.pseGeneration(pathPSE, 0, psePassword, flags);
@@ -830,8 +830,7 @@ namespace GalviNia
 				Logout.Write(logType.Warn, string.Format("[{0}] CheckSign FAILED", ret));
 			}
             Logout.Write(logType.Info, "<-- CheckSign");
-			// Result is true only when ret is 0.
-			return Convert.ToBoolean(ret != 0 ? 0 : 1);
+			return ret == 0;
 		}
 
 		/// <summary>

@@ -9,8 +9,6 @@ namespace GalviNia
 {
     public class SignalcomCryptographyManager : ICryptographyManager
     {
-        long serialVersionUID = -6064397265791979277L;
-
         private Dictionary<string, List<string>> pseDirValidKeys = new Dictionary<string, List<string>>();
         private Dictionary<string, string> keyByCertPath { get; set; } = new Dictionary<string, string>();
         private uint genKeyFlag = 1;
