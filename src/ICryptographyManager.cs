@@ -22,7 +22,7 @@ namespace GalviNia
         /// </summary>
         string GenerateCertificateRequest(string pPseDirectory, string pPsePassword, CryptoLibraryDistinguishedInfo pClientInfo, bool pQualifiedCert, string subjectSignTool);
 
-        string SignData(string pDataPath, string pUserCertPath, bool pUseSeparateSign, bool useNoAttrSign);
+        string SignData(string pDataPath, string pUserCertPath, bool pUseSeparateSign, bool pUseAttrSign);
         void RemoveSign(string pDataPath);
 
         /// <summary>

@@ -368,9 +368,9 @@ namespace GalviNia
                             // Закрываем сессию в случае получения прав доступа
                             if (cryptService.SessionIsOpened && !onlyCheckCertAccess)
                                 cryptService.CloseSession();
-                            var decCryptEnv = CryptEnvironment.Extract(caUrls, crlUrls, acName);
+                            var signCryptEnv = CryptEnvironment.Extract(caUrls, crlUrls, acName);
                             Logout.Write(logType.Debug, "(Session) Open sign session");
-                            cryptService.OpenSession(pseDir, decCryptEnv, passPin, !onlyCheckCertAccess);
+                            cryptService.OpenSession(pseDir, signCryptEnv, passPin, !onlyCheckCertAccess);
                             lastUsedPseDir = pseDir;
                             lastAcName = acName;
                             lastCAUrls = caUrls;
@@ -382,8 +382,8 @@ namespace GalviNia
                         if (!IsNull(paramSignCert))
                         {
                             string userCertUri = (string)IfNullThrowException(paramSignCert["usercerturi"]);
-                            Uri decUri = new Uri(IfEmptyThrowException(userCertUri, paramSignCert["usercerturi"].Path));
-                            cryptService.ActivateUserCertificate(decUri, false);
+                            Uri signUri = new Uri(IfEmptyThrowException(userCertUri, paramSignCert["usercerturi"].Path));
+                            cryptService.ActivateUserCertificate(signUri, false);
                         }
                         else
                             ignoredErrors.Add("signcert");
