@@ -195,15 +195,15 @@ namespace GalviNia
                         bool hasIE = false;
 
                         using (
-                            RegistryKey key1 = Registry.ClassesRoot.OpenSubKey("Applications\\chrome.exe\\shell\\open\\command"),
-                            key2 = Registry.ClassesRoot.OpenSubKey("Applications\\firefox.exe\\shell\\open\\command"),
-                            key3 = Registry.ClassesRoot.OpenSubKey("Applications\\iexplore.exe\\shell\\open\\command")
+                            RegistryKey chromeKey = Registry.ClassesRoot.OpenSubKey("Applications\\chrome.exe\\shell\\open\\command"),
+                            firefoxKey = Registry.ClassesRoot.OpenSubKey("Applications\\firefox.exe\\shell\\open\\command"),
+                            ieKey = Registry.ClassesRoot.OpenSubKey("Applications\\iexplore.exe\\shell\\open\\command")
                         )
                         {
                             // A missing registry key gives null here instead of an exception.
-                            object chromeProccessPath = key1?.GetValue("");
-                            object firefoxProccessPath = key2?.GetValue("");
-                            object ieProccessPath = key3?.GetValue("");
+                            object chromeProccessPath = chromeKey?.GetValue("");
+                            object firefoxProccessPath = firefoxKey?.GetValue("");
+                            object ieProccessPath = ieKey?.GetValue("");
 
                             string programFilesX86 = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86);
                             // Derives the 64-bit Program Files path by text replacement. On a
@@ -228,10 +228,10 @@ namespace GalviNia
                             // not point to an existing file.
                             if (chromeButtonList.Count > 0)
                             {
-                                string defaultPath = System.IO.Path.Combine(programFilesX86, "Google\\Chrome\\Application\\chrome.exe");
-                                string _86Path = System.IO.Path.Combine(programFiles, "Google\\Chrome\\Application\\chrome.exe");
+                                string x86Path = System.IO.Path.Combine(programFilesX86, "Google\\Chrome\\Application\\chrome.exe");
+                                string x64Path = System.IO.Path.Combine(programFiles, "Google\\Chrome\\Application\\chrome.exe");
 
-                                if (File.Exists(_86Path) || File.Exists(defaultPath))
+                                if (File.Exists(x64Path) || File.Exists(x86Path))
                                     hasChrome = true;
                             }
 
@@ -246,10 +246,10 @@ namespace GalviNia
 
                             if (firefoxButtonList.Count > 0)
                             {
-                                string defaultPath = System.IO.Path.Combine(programFilesX86, "Mozilla Firefox\\firefox.exe");
-                                string _86Path = System.IO.Path.Combine(programFiles, "Mozilla Firefox\\firefox.exe");
+                                string x86Path = System.IO.Path.Combine(programFilesX86, "Mozilla Firefox\\firefox.exe");
+                                string x64Path = System.IO.Path.Combine(programFiles, "Mozilla Firefox\\firefox.exe");
 
-                                if (File.Exists(_86Path) || File.Exists(defaultPath))
+                                if (File.Exists(x64Path) || File.Exists(x86Path))
                                     hasFirefox = true;
                             }
 
