@@ -72,10 +72,10 @@ namespace GalviNia
             else
             {
                 List<CERTENROLLLib.CCspInformation> cspList = CspCryptography.GetCspList(null);
-                int num = 0;
+                int matchCount = 0;
                 foreach (CERTENROLLLib.CCspInformation cspInfo in cspList)
                 {
-                    if (type != -1 && ((int)cspInfo.Type) != type)
+                    if (type != -1 && (int)cspInfo.Type != type)
                     {
                         continue;
                     }
@@ -84,13 +84,13 @@ namespace GalviNia
                         continue;
                     }
 
-                    num++;
+                    matchCount++;
                 }
-                if (num <= 0)
+                if (matchCount <= 0)
                 {
                     throw new CryptographyServiceException("Указанный криптопровайдер не найден.", null);
                 }
-                if (num > 1)
+                if (matchCount > 1)
                 {
                     throw new CryptographyServiceException("Не явно указан криптопровайдер.", null);
                 }

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Text;
-using GalviNia;
 using Ionic.Crc;
 using Ionic.Zip;
 using Ionic.Zlib;
@@ -62,7 +61,7 @@ namespace GalviNia
             Logout.Write(logType.Info, "<-- Decompress file (Zip)");
             return files;
         }
-        public static String ComrpessFiles(Dictionary<String, String> files, String zipPath, Int32 compLevel = 6)
+        public static String CompressFiles(Dictionary<String, String> files, String zipPath, Int32 compLevel = 6)
         {
             Logout.Write(logType.Info, "--> Compress files (Zip)");
             if (compLevel < 0)
