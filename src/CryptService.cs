@@ -699,7 +699,7 @@ namespace GalviNia
                 //проверка пути назначения, если директории не существует обработка данных будет приостановлена
                 if (targetURI.Scheme == "file")
                 {
-                    string targetDir = (targetURI.LocalPath);
+                    string targetDir = targetURI.LocalPath;
                     if (!Directory.Exists(targetDir))
                     {
                         throw new CryptographyServiceException("Путь назначения не найден: " + targetDir);
@@ -726,7 +726,7 @@ namespace GalviNia
             {
                 if (targetURI.Scheme == "file")
                 {
-                    string targetDir = (targetURI.LocalPath);
+                    string targetDir = targetURI.LocalPath;
                     targetURI = new Uri(Path.Combine(targetDir, Path.GetFileNameWithoutExtension(targetFileName ?? "")));
                 }
                 // An HTTP target accepts exactly one file per call, so a multi-file archive cannot

@@ -147,7 +147,7 @@ namespace GalviNia
 
         private bool IsNull(JToken value)
         {
-            return ((value == null || value.Type == JTokenType.Null) ? true : false);
+            return value == null || value.Type == JTokenType.Null;
         }
     }
 }

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using GalviNia;
 using Newtonsoft.Json.Linq;
 
 
@@ -235,7 +234,7 @@ namespace GalviNia
                 useSign = (bool)IfNullThrowException(paramProcess["usesign"]);
                 useSeparateSign = (bool)IfNullThrowException(paramProcess["useseparatesign"]);
                 useCrypt = (bool)IfNullThrowException(paramProcess["usecrypt"]);
-                useCompress = (bool)IfNullThrowException(paramProcess["usecompress"]); ;
+                useCompress = (bool)IfNullThrowException(paramProcess["usecompress"]);
 
 
                 compressAlg = (string)(!IsNull(paramProcess["compressalg"]) ? paramProcess["compressalg"] : "");

@@ -6,7 +6,6 @@ using System.Net;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Text.RegularExpressions;
-using GalviNia;
 using Newtonsoft.Json.Linq;
 
 namespace GalviNia

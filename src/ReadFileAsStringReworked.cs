@@ -72,7 +72,7 @@ namespace GalviNia
 
             // Определение границ чтения.
             long maxSize = strdata.Length;
-            long readStart = Math.Max(0L, (long)position);
+            long readStart = Math.Max(0L, position);
             long readCount;
             if (count > 0)
                 readCount = Math.Min(count, maxSize - readStart);

@@ -23,7 +23,7 @@ namespace GalviNia
         protected override void Execute(CryptService cryptService, JToken param)
         {
             output.Clear();
-            Logout.Write(logType.Debug, "execute command: " + this.GetType()?.ToString());
+            Logout.Write(logType.Debug, "execute command: " + this.GetType().ToString());
 
             string title = (string)param["title"];
             string startDir = (string)param["startdir"];
