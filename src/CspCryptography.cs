@@ -47,7 +47,7 @@ namespace GalviNia
         private CX509PrivateKey privateKey = null;
         private X509Certificate2Collection userCertCollection = new X509Certificate2Collection();
 
-        public bool IsIninialized
+        public bool IsInitialized
         {
             get
             {
@@ -188,7 +188,7 @@ namespace GalviNia
         /// <returns></returns>
         public void AddPrivateKey(AddPrivateKeyParams flags, string containerName = null, string password = null)
         {
-            if (!IsIninialized)
+            if (!IsInitialized)
             {
                 Logout.Write(logType.Info, "AddPrivateKey > Skip ");
                 return;
@@ -315,9 +315,9 @@ namespace GalviNia
             Logout.Write(logType.Info, "<-- ClearPrivateKey");
         }
 
-        private void CheckInititialized()
+        private void CheckInitialized()
         {
-            if (!IsIninialized)
+            if (!IsInitialized)
                 throw new CryptographyException("Провайдер должен быть инициализирован.", null);
         }
 
@@ -450,15 +450,15 @@ namespace GalviNia
         {
             Logout.Write(logType.Info, "-> AddExtensionKeyUsage");
 
-            CObjectIds ObjectIds = new CObjectIds();
+            CObjectIds objectIds = new CObjectIds();
             CX509ExtensionEnhancedKeyUsage ekuExt = new CX509ExtensionEnhancedKeyUsage();
 
             foreach (var id in objIdList)
             {
-                ObjectIds.Add(NewCObjectId(id));
+                objectIds.Add(NewCObjectId(id));
             }
 
-            ekuExt.InitializeEncode(ObjectIds);
+            ekuExt.InitializeEncode(objectIds);
 
             Logout.Write(logType.Debug, ekuExt?.ObjectId.Value);
 
@@ -468,7 +468,7 @@ namespace GalviNia
         }
 
 
-        enum RequesExtensionDataType
+        enum RequestExtensionDataType
         {
             String,
             Int
@@ -525,9 +525,9 @@ namespace GalviNia
         /// Установка сертификата в хранилище из файла. Сертификат из файла сопоставиться с приватным ключем в контейнере.
         /// </summary>
         /// <param name="certificatePath">Путь к сертификату от УЦ.</param>
-        public void InstalResponse(string certificatePath)
+        public void InstallResponse(string certificatePath)
         {
-            Logout.Write(logType.Info, "--> InstalResponse");
+            Logout.Write(logType.Info, "--> InstallResponse");
 
             try
             {
@@ -548,7 +548,7 @@ namespace GalviNia
                 throw IdentifyException("Не удалось добавить сертификат в хранилище. ", ex);
             }
 
-            Logout.Write(logType.Info, "<-- InstalResponse");
+            Logout.Write(logType.Info, "<-- InstallResponse");
         }
 
         public void CheckCertAndPrivateKeyMatch(string certPath, string containerName)
@@ -565,7 +565,7 @@ namespace GalviNia
             {
                 try
                 {
-                    InstalResponse(certPath);
+                    InstallResponse(certPath);
                 }
                 catch (Exception ex)
                 {                    
@@ -815,7 +815,7 @@ namespace GalviNia
             Logout.Write(logType.Info, "<-- Sign");
         }
 
-        public void RemoveSign(string filePath, bool chechHash = false)
+        public void RemoveSign(string filePath, bool checkHash = false)
         {
             Logout.Write(logType.Info, "--> RemoveSign");
 
@@ -835,16 +835,16 @@ namespace GalviNia
 
                 byte[] signedMessage;
 
-                using (var fileStraem = System.IO.File.OpenRead(filePath))
+                using (var fileStream = System.IO.File.OpenRead(filePath))
                 {
-                    signedMessage = new byte[fileStraem.Length];
-                    fileStraem.Read(signedMessage, 0, signedMessage.Length);
+                    signedMessage = new byte[fileStream.Length];
+                    fileStream.Read(signedMessage, 0, signedMessage.Length);
                 }
 
                 SignedCms signedCms = new SignedCms();
                 signedCms.Decode(signedMessage);
 
-                if (chechHash)
+                if (checkHash)
                 {
                     try
                     {
@@ -870,9 +870,9 @@ namespace GalviNia
 
                 System.IO.File.Delete(filePath);
 
-                using (var fileStraem = System.IO.File.Create(filePath))
+                using (var fileStream = System.IO.File.Create(filePath))
                 {
-                    fileStraem.Write(buffer, 0, buffer.Length);
+                    fileStream.Write(buffer, 0, buffer.Length);
                 }
 
                 Logout.Write(logType.Info, "<-- RemoveSign");
@@ -926,10 +926,10 @@ namespace GalviNia
 
                 byte[] dataArr;
 
-                using (var fileStraem = System.IO.File.OpenRead(dataPath))
+                using (var fileStream = System.IO.File.OpenRead(dataPath))
                 {
-                    dataArr = new byte[fileStraem.Length];
-                    fileStraem.Read(dataArr, 0, dataArr.Length);
+                    dataArr = new byte[fileStream.Length];
+                    fileStream.Read(dataArr, 0, dataArr.Length);
                 }
 
                 ContentInfo contentInfo = new ContentInfo(dataArr);
@@ -1030,9 +1030,9 @@ namespace GalviNia
                 }
                 else
                 {
-                    foreach (ICspAlgorithm csopAlg in csp.CspAlgorithms)
+                    foreach (ICspAlgorithm cspAlg in csp.CspAlgorithms)
                     {
-                        var oidAlgo = csopAlg.GetAlgorithmOid(0, AlgorithmFlags.AlgorithmFlagsNone)?.Value;
+                        var oidAlgo = cspAlg.GetAlgorithmOid(0, AlgorithmFlags.AlgorithmFlagsNone)?.Value;
                         if (oidAlgo != null && targetAlgOids.Contains(oidAlgo))
                         {
                             res.Add(csp);
