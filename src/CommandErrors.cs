@@ -40,7 +40,7 @@ namespace GalviNia
         public static int errorCancelOperation { get; } = 110;
         public static int errorIllegalArgument {get;} = 120;
         public static int errorCryptoProCryptography { get; } = 130;
-        public static int errorIOManeger { get; } = 140;
+        public static int errorIOManager { get; } = 140;
 
         /// <summary>
         /// Each exception type may appear only once, since a duplicate key throws while the type
@@ -61,7 +61,7 @@ namespace GalviNia
             {typeof(CryptoLibraryNativeException), CommandErrors.errorCryptoLibraryNative },
             {typeof(IllegalArgumentException), CommandErrors.errorIllegalArgument },
             {typeof(CspCryptographyException), CommandErrors.errorCryptoProCryptography },
-            {typeof(IOManagerException), CommandErrors.errorIOManeger }
+            {typeof(IOManagerException), CommandErrors.errorIOManager }
         };
     }
 }

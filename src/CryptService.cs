@@ -449,20 +449,20 @@ namespace GalviNia
         /// <summary>
         /// Загружает сертификат из сети или копирует из локальной сети
         /// </summary>
-        /// <param name="cerficateURL"></param>
+        /// <param name="certificateURL"></param>
         /// <param name="targetDir"></param>
-        private string DownloadCertificate(string cerficateURL, string targetDir)
+        private string DownloadCertificate(string certificateURL, string targetDir)
         {
             // The local name is the last segment of the URL, so two different URLs ending in the
             // same file name map to one cached file.
-            string filename = Path.GetFileName(cerficateURL);
+            string filename = Path.GetFileName(certificateURL);
             string localFilepath = Path.Combine(targetDir, filename);
             // An existing file is reused without downloading again, so a certificate or CRL
             // changed on the server is not picked up until the temp folder is cleared.
             if (!File.Exists(localFilepath))
             {
                 Directory.CreateDirectory(targetDir);
-                NetworkManager.DownloadData(new Uri(cerficateURL), localFilepath, false);
+                NetworkManager.DownloadData(new Uri(certificateURL), localFilepath, false);
             } else
             {
                 Logout.Write(logType.Debug, "Skip download cert (Exsist: true): " + filename);

@@ -68,7 +68,7 @@ namespace GalviNia
             {
                 // Если провайдер не указан, то смотрим помню ли я провайдер
                 if (!cryptService.IsInitialized)
-                    NullParamExeption("provider", "State Initialize");
+                    NullParamException("provider", "State Initialize");
             }
 
 
@@ -124,7 +124,7 @@ namespace GalviNia
 
         }
 
-        public bool NullParamExeption(string parameterName, string postMessage = "")
+        public bool NullParamException(string parameterName, string postMessage = "")
         {
             throw new InvalidParameterException("Для функции " + this.GetType().Name + ", не указан или указан, как null параметр: [" + parameterName + "]. " + postMessage);
         }

@@ -78,7 +78,7 @@ namespace GalviNia
         {
             ExecuteOnMainThread(() =>
             {
-                if (trayMenu != null && trayMenu.IsOpend)
+                if (trayMenu != null && trayMenu.IsOpened)
                 {
                     trayMenu.Close();
                 }

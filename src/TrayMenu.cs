@@ -11,13 +11,13 @@ using Microsoft.Win32;
 namespace GalviNia
 {
     /// <summary>
-    /// Tray icon with link, settings, log and about menus. IsOpend is true only once Open has
+    /// Tray icon with link, settings, log and about menus. IsOpened is true only once Open has
     /// created the icon.
     /// </summary>
     public class TrayMenu
     {
         NotifyIcon Tray { get; set; } = null;
-        public bool IsOpend
+        public bool IsOpened
         {
             get { return Tray != null; }
         }
@@ -300,7 +300,7 @@ namespace GalviNia
 
         public void Close()
         {
-            // Throws NullReferenceException if Open never created the icon. Check IsOpend first.
+            // Throws NullReferenceException if Open never created the icon. Check IsOpened first.
             Tray.Dispose();
             Tray = null;
             Logout.Write(logType.Debug, "(Tray) Tray was closed");
