@@ -16,9 +16,9 @@ namespace GalviNia
 
         public static bool isInitialized { get; private set; } = false;
 
-        [UnmanagedFunctionPointer(CallingConvention.Cdecl)] public delegate int PrivateKeyErrorCallbackConteiner(int error, string file);
-        [UnmanagedFunctionPointer(CallingConvention.Cdecl)] public delegate int KeyPasswordCallbackConteiner(IntPtr buf, int maxPassLength, int w, IntPtr u);
-        [UnmanagedFunctionPointer(CallingConvention.Cdecl)] public delegate int PSEPasswordCallbackConteiner(IntPtr buf, int maxPassLength, int w, IntPtr u);
+        [UnmanagedFunctionPointer(CallingConvention.Cdecl)] public delegate int PrivateKeyErrorCallbackContainer(int error, string file);
+        [UnmanagedFunctionPointer(CallingConvention.Cdecl)] public delegate int KeyPasswordCallbackContainer(IntPtr buf, int maxPassLength, int w, IntPtr u);
+        [UnmanagedFunctionPointer(CallingConvention.Cdecl)] public delegate int PSEPasswordCallbackContainer(IntPtr buf, int maxPassLength, int w, IntPtr u);
 
         [UnmanagedFunctionPointer(CallingConvention.Cdecl)] public delegate int NoArgs();
         [UnmanagedFunctionPointer(CallingConvention.Cdecl)] public delegate int IntArg(int value);
@@ -38,9 +38,9 @@ namespace GalviNia
         [UnmanagedFunctionPointer(CallingConvention.Cdecl)] public delegate int ContextStrStr(IntPtr ctx, string a, string b);
         [UnmanagedFunctionPointer(CallingConvention.Cdecl)] public delegate int ContextStrStrInt(IntPtr ctx, string a, string b, int c);
         [UnmanagedFunctionPointer(CallingConvention.Cdecl)] public delegate int ContextStrStrIntStr(IntPtr ctx, string a, string b, int c, string d);
-        [UnmanagedFunctionPointer(CallingConvention.Cdecl)] public delegate int SetPrivateKeyErrorCallback(PrivateKeyErrorCallbackConteiner callback);
-        [UnmanagedFunctionPointer(CallingConvention.Cdecl)] public delegate int SetKeysPasswordCallback(KeyPasswordCallbackConteiner callback);
-        [UnmanagedFunctionPointer(CallingConvention.Cdecl)] public delegate int SetPSEPasswordCallback(PSEPasswordCallbackConteiner callback);
+        [UnmanagedFunctionPointer(CallingConvention.Cdecl)] public delegate int SetPrivateKeyErrorCallback(PrivateKeyErrorCallbackContainer callback);
+        [UnmanagedFunctionPointer(CallingConvention.Cdecl)] public delegate int SetKeysPasswordCallback(KeyPasswordCallbackContainer callback);
+        [UnmanagedFunctionPointer(CallingConvention.Cdecl)] public delegate int SetPSEPasswordCallback(PSEPasswordCallbackContainer callback);
 
         public static NoArgs getMessageProLastError, pkcs7Final, clearCAs, clearCRLs, clearPrivateKeys, clearCertificates,
             resetDistinguishedName, resetExtensions, setSubjectSignTool;

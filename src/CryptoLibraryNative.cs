@@ -313,8 +313,8 @@ namespace GalviNia
 			// The callbacks are registered after pkcs7Init succeeds, so they are only in place
 			// once the library context exists.
 			CryptoLibraryBridge.setPrivateKeyErrorCallbackFun(PrivateKeyErrorCallbackContainer);
-			CryptoLibraryBridge.setKeysPasswordCallbackFun(KeyPasswordCallbackConteiner);
-			CryptoLibraryBridge.setPSEPasswordCallbackFun(PSEPasswordCallbackConteiner);
+			CryptoLibraryBridge.setKeysPasswordCallbackFun(KeyPasswordCallbackContainer);
+			CryptoLibraryBridge.setPSEPasswordCallbackFun(PSEPasswordCallbackContainer);
 
 			// Any password left from an earlier session is dropped so that callbacks do not answer
 			// with a stale value.
@@ -933,16 +933,16 @@ namespace GalviNia
 		/// <summary>
 		/// Callback с кодом ошибки при доступе к закрытому ключу. PrivateKeyErrorCallbackContainer
 		/// </summary>
-		private static CryptoLibraryBridge.PrivateKeyErrorCallbackConteiner PrivateKeyErrorCallbackContainer = new CryptoLibraryBridge.PrivateKeyErrorCallbackConteiner(PrivateKeyErrorCallback);
+		private static CryptoLibraryBridge.PrivateKeyErrorCallbackContainer PrivateKeyErrorCallbackContainer = new CryptoLibraryBridge.PrivateKeyErrorCallbackContainer(PrivateKeyErrorCallback);
 
 		/// <summary>
 		/// Запрос пароля от закрытого ключа
 		/// </summary>
-		private static CryptoLibraryBridge.KeyPasswordCallbackConteiner KeyPasswordCallbackConteiner = new CryptoLibraryBridge.KeyPasswordCallbackConteiner(KeyPasswordCallback);
+		private static CryptoLibraryBridge.KeyPasswordCallbackContainer KeyPasswordCallbackContainer = new CryptoLibraryBridge.KeyPasswordCallbackContainer(KeyPasswordCallback);
 
 		/// <summary>
 		/// Запрос пароля от PSE
 		/// </summary>
-		private static CryptoLibraryBridge.PSEPasswordCallbackConteiner PSEPasswordCallbackConteiner = new CryptoLibraryBridge.PSEPasswordCallbackConteiner(PSEPasswordCallback);
+		private static CryptoLibraryBridge.PSEPasswordCallbackContainer PSEPasswordCallbackContainer = new CryptoLibraryBridge.PSEPasswordCallbackContainer(PSEPasswordCallback);
 	}
 }

@@ -274,10 +274,10 @@ namespace GalviNia
                 Logout.Write(logType.Info, "--> NewRequestTest start", logPath, logFileName);
 
                 // подготовка контейнера 1
-                clearConteiner(newPSEPath, newKeyPath, newRequestPath);
+                clearContainer(newPSEPath, newKeyPath, newRequestPath);
 
                 // подготовка контейнера 2
-                clearConteiner(newPSEPath, newKeyPath2, newRequestPath2);
+                clearContainer(newPSEPath, newKeyPath2, newRequestPath2);
 
                 // Инициализация библиотеки
                 InitializateService();
@@ -346,7 +346,7 @@ namespace GalviNia
             }
         }
 
-        private static void clearConteiner(string containerPath, string keyPath, string requestPath)
+        private static void clearContainer(string containerPath, string keyPath, string requestPath)
         {
             string[] exceptFiles = new string[4] { "kek.opq", "masks.db3", "mk.db3", "rand.opq" };
             foreach (string filetodelete in exceptFiles)

@@ -281,7 +281,7 @@ namespace GalviNia
 
                     PrivateKey = tempPrivateKey;
 
-                    Logout.Write(logType.Debug, $"conteiner name (after create): {tempPrivateKey.ContainerName}");                    
+                    Logout.Write(logType.Debug, $"container name (after create): {tempPrivateKey.ContainerName}");                    
                 }
                 
 

@@ -129,7 +129,7 @@ namespace GalviNia
             List<String> ignoredErrors = new List<string>();
 
             // Работа со входящими строками без подключения провайдера и открытия сессии
-            bool onlyStringConvertation =
+            bool onlyStringConversion =
                 IsNull(paramProvider) &&
                 IsNull(paramSignSession) &&
                 IsNull(paramDecryptSession) &&
@@ -435,7 +435,7 @@ namespace GalviNia
                 // возбуждается исключение с перечнем пропущенных обязательных переменных
                 // Исключение вызывается здесь по причине - всегда сначала устанавливаются все обязательные переменные, 
                 // потом проверяется соответствие операции и установленных переменных
-                if (ignoredErrors.Count > 0 && !onlyStringConvertation)
+                if (ignoredErrors.Count > 0 && !onlyStringConversion)
                 {
                     String ignoredErrorsParams = "Не заданны следующие параметры, необходимые для выполнения операции: " + Environment.NewLine;
                     foreach (String ignoredParam in ignoredErrors)
