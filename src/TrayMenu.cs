@@ -63,41 +63,41 @@ namespace GalviNia
                     if (String.IsNullOrEmpty(url)) 
                         continue;
 
-                    ToolStripMenuItem gButton = new ToolStripMenuItem();
-                    gButton.Text = linkName;
-                    gButton.Image = Properties.Resources.external_link16x16;
+                    ToolStripMenuItem linkButton = new ToolStripMenuItem();
+                    linkButton.Text = linkName;
+                    linkButton.Image = Properties.Resources.external_link16x16;
 
                     // Browser entries are collected per browser so the Opened handler can turn
                     // them on and off as a group.
                     if (linkChromeVal) 
                     {
-                        ToolStripItem tMenu = gButton.DropDownItems.Add("Chrome", Properties.Resources.chromex16x16, delegate (object sender, EventArgs e)
+                        ToolStripItem browserItem = linkButton.DropDownItems.Add("Chrome", Properties.Resources.chromex16x16, delegate (object sender, EventArgs e)
                         {
                             // url is a loop-local, so each closure captures its own link.
                             StartProcess("chrome", url);
                         });
-                        chromeButtonList.Add(tMenu);
+                        chromeButtonList.Add(browserItem);
                     }
 
                     if (linkFireVal)
                     {
-                        ToolStripItem tMenu = gButton.DropDownItems.Add("Firefox", Properties.Resources.firefox16x16, delegate (object sender, EventArgs e)
+                        ToolStripItem browserItem = linkButton.DropDownItems.Add("Firefox", Properties.Resources.firefox16x16, delegate (object sender, EventArgs e)
                         {
                             StartProcess("firefox", url);
                         });
-                        firefoxButtonList.Add(tMenu);
+                        firefoxButtonList.Add(browserItem);
                     }
 
                     if (linkIEVal)
                     {
-                        ToolStripItem tMenu = gButton.DropDownItems.Add("Internet Explorer", Properties.Resources.iexplorer16x16, delegate (object sender, EventArgs e)
+                        ToolStripItem browserItem = linkButton.DropDownItems.Add("Internet Explorer", Properties.Resources.iexplorer16x16, delegate (object sender, EventArgs e)
                         {
                             StartProcess("iexplore", url);
                         });
-                        ieButtonList.Add(tMenu);
+                        ieButtonList.Add(browserItem);
                     }
 
-                    menu.Items.Add(gButton);
+                    menu.Items.Add(linkButton);
                 }
 
                 // A separator is added whenever the config lists any link, even if every one was
@@ -201,9 +201,9 @@ namespace GalviNia
                         )
                         {
                             // A missing registry key gives null here instead of an exception.
-                            object chromeProccessPath = chromeKey?.GetValue("");
-                            object firefoxProccessPath = firefoxKey?.GetValue("");
-                            object ieProccessPath = ieKey?.GetValue("");
+                            object chromeProcessPath = chromeKey?.GetValue("");
+                            object firefoxProcessPath = firefoxKey?.GetValue("");
+                            object ieProcessPath = ieKey?.GetValue("");
 
                             string programFilesX86 = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86);
                             // Derives the 64-bit Program Files path by text replacement. On a
@@ -212,14 +212,14 @@ namespace GalviNia
 
                             // Internet Explorer counts as present whenever its registry key has a
                             // default value, and the file itself is not checked.
-                            if (ieProccessPath != null)
+                            if (ieProcessPath != null)
                                 hasIE = true;
 
-                            if (chromeProccessPath != null)
+                            if (chromeProcessPath != null)
                             {
                                 // Takes the first quoted path from the open command, for example
                                 // "C:\...\chrome.exe" "%1".
-                                string filePath = Regex.Match(chromeProccessPath.ToString(), "\"([^\"<>?]*)\"").Groups[1]?.Value;
+                                string filePath = Regex.Match(chromeProcessPath.ToString(), "\"([^\"<>?]*)\"").Groups[1]?.Value;
                                 if (!String.IsNullOrEmpty(filePath) && File.Exists(filePath))
                                     hasChrome = true;
                             }
@@ -235,11 +235,11 @@ namespace GalviNia
                                     hasChrome = true;
                             }
 
-                            if (firefoxProccessPath != null)
+                            if (firefoxProcessPath != null)
                             {
                                 // Takes the text from the first drive letter up to a quote, so
                                 // both quoted and unquoted commands work.
-                                string filePath = Regex.Match(firefoxProccessPath.ToString(), ".:[^\"<>?]*").Value;
+                                string filePath = Regex.Match(firefoxProcessPath.ToString(), ".:[^\"<>?]*").Value;
                                 if (!String.IsNullOrEmpty(filePath) && File.Exists(filePath))
                                     hasFirefox = true;
                             }
