@@ -750,7 +750,7 @@ namespace GalviNia
 			foreach (string certPath in pathsOfCerts)
 			{
                 Logout.Write(logType.Debug, "Signer cert: " + certPath);
-                if ((ret = CryptoLibraryBridge.addSigner(sign_ctx, 0, certPath, null)) != 0)
+                if ((ret = CryptoLibraryBridge.addSigner(sign_ctx, BY_FILE, certPath, null)) != 0)
 				{
 					CryptoLibraryBridge.freeSignCTX(sign_ctx);
 					throw new CryptoLibraryNativeException(string.Format("[{0}] Add signer FAILED", ret), ret);
@@ -803,7 +803,7 @@ namespace GalviNia
 			for (int i = 0; i < pathsOfCerts.Length; i++)
 			{
                 Logout.Write(logType.Debug, "signer_cert = " + pathsOfCerts[i]);
-				if ((ret = CryptoLibraryBridge.addSigner(sign_ctx, 0, pathsOfCerts[i], null)) != 0)
+				if ((ret = CryptoLibraryBridge.addSigner(sign_ctx, BY_FILE, pathsOfCerts[i], null)) != 0)
 				{
 					CryptoLibraryBridge.freeSignCTX(sign_ctx);
 					throw new CryptoLibraryNativeException(string.Format("[{0}] Add signer FAILED", ret), ret);
@@ -870,7 +870,7 @@ namespace GalviNia
 			foreach (string certPath in pathOfCerts)
 			{
 				Logout.Write(logType.Debug, "Cert path: " + certPath);
-				if ((ret = CryptoLibraryBridge.addRecipient(cipher_ctx, 0, certPath, null)) != 0)
+				if ((ret = CryptoLibraryBridge.addRecipient(cipher_ctx, BY_FILE, certPath, null)) != 0)
 				{
 					CryptoLibraryBridge.freeCipherCTX(cipher_ctx);
 					throw new CryptoLibraryNativeException(string.Format("[{0}] Add recipient FAILED", ret), ret);

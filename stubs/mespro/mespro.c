@@ -535,16 +535,16 @@ static int add_to_context(void *p, const char *cert_path)
     return 0;
 }
 
-int addSigner(void *p, int flags, const char *cert_path, const char *key_path)
+int addSigner(void *p, int by, const char *cert_path, const char *key_path)
 {
-    (void)flags;
+    (void)by; /* BY_FILE: cert_path names a file */
     (void)key_path;
     return add_to_context(p, cert_path);
 }
 
-int addRecipient(void *p, int flags, const char *cert_path, const char *key_path)
+int addRecipient(void *p, int by, const char *cert_path, const char *key_path)
 {
-    (void)flags;
+    (void)by; /* BY_FILE: cert_path names a file */
     (void)key_path;
     return add_to_context(p, cert_path);
 }
