@@ -137,9 +137,9 @@ namespace GalviNia
 
                 // добавление корневых сертификатов 
                 CryptoLibraryNative.AddCA(signerCACert1);
-                Logout.Write(logType.Debug, string.Format("(Test) AddCA (signerCACert1) - complete"), logPath, logFileName);
+                Logout.Write(logType.Debug, "(Test) AddCA (signerCACert1) - complete", logPath, logFileName);
                 CryptoLibraryNative.AddCA(signerCACert2);
-                Logout.Write(logType.Debug, string.Format("(Test) AddCA  (signerCACert2) - complete"), logPath, logFileName);
+                Logout.Write(logType.Debug, "(Test) AddCA  (signerCACert2) - complete", logPath, logFileName);
 
                 // добавление списков
                 CryptoLibraryNative.AddCRL(signerCRLCert1);
